@@ -20,7 +20,7 @@ namespace TheLastFort
             isCampfire = health.GetComponent<Campfire>() != null;
             var enemy = health.GetComponent<SkeletonAttacker>();
             if (enemy != null)
-                deathSound = enemy.Kind == SkeletonKind.Thug ? GameSound.SwordwomanDeath : GameSound.ArcherDeath;
+                deathSound = GameSound.SkeletonDeath;
             else if (health.GetComponent<SoldierUnit>() != null)
                 deathSound = GameSound.UnitDeath;
         }
@@ -47,7 +47,7 @@ namespace TheLastFort
         /// Every damage event plays a sound, with no throttling.
         /// </summary>
         private void OnDamaged(float amount)
-            => GameAudioDirector.Play(isCampfire ? GameSound.CampfireHit : GameSound.Hit, transform.position);
+            => GameAudioDirector.Play(isCampfire ? GameSound.CampfireDamage : GameSound.Impact, transform.position);
 
         private void OnDied() => GameAudioDirector.Play(deathSound, transform.position);
     }

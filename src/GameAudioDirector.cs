@@ -59,9 +59,9 @@ namespace TheLastFort
 
         private void Update()
         {
-            // Only Preparing and Victory count as day. With no cycle, night music and ambience are
+            // Only Day and Victory count as day. With no cycle, night music and ambience are
             // chosen.
-            bool day = dayNightHud.Cycle != null && (dayNightHud.Cycle.Phase == DayNightCycle.GamePhase.Preparing ||
+            bool day = dayNightHud.Cycle != null && (dayNightHud.Cycle.Phase == DayNightCycle.GamePhase.Day ||
                 dayNightHud.Cycle.Phase == DayNightCycle.GamePhase.Victory);
             // Menu music wins only while the pause menu is open and a clip is assigned. Otherwise
             // day or night music plays under the menu.

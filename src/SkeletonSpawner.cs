@@ -285,7 +285,7 @@ namespace TheLastFort
                 return directions;
             }
 
-            if (wave.Mode == NightWaveConfiguration.SpawnMode.ParticularSide)
+            if (wave.Mode == NightWaveConfiguration.SpawnMode.SelectedSides)
             {
                 for (int i = 0; i < wave.SelectedDirectionCount; i++)
                     directions.Add(wave.GetSelectedDirectionAngle(i));

@@ -174,7 +174,7 @@ namespace TheLastFort
         private void RecoverDuringDay()
         {
             var cycle = DayNightCycle.Active;
-            if (!recoverDuringDay || cycle == null || cycle.Phase != TimePhase.Day || Time.time < recoveryAt) return;
+            if (!recoverDuringDay || cycle == null || cycle.Phase != DayNightCycle.GamePhase.Day || Time.time < recoveryAt) return;
             recoveryAt = Time.time + Mathf.Max(0.1f, recoveryRetryInterval);
             // The loop runs backwards so RemoveAt does not skip an entry. Fallen members leave the
             // members list but keep their roster slots for respawning.

@@ -23,7 +23,7 @@ namespace TheLastFort
         /// When a victory night is configured, the opening story must have been seen before tasks
         /// are tracked.
         /// </summary>
-        private bool CanObserve => Guiding && ready && Cycle.Phase == DayNightCycle.State.Day && !story.IsOpen && (GamePauseMenu.Active == null || !GamePauseMenu.Active.IsOpen) && (Cycle.VictoryAfterNight == 0 || story.BeginningSeen);
+        private bool CanObserve => Guiding && ready && Cycle.Phase == DayNightCycle.GamePhase.Day && !story.IsOpen && (GamePauseMenu.Active == null || !GamePauseMenu.Active.IsOpen) && (Cycle.VictoryAfterNight == 0 || story.BeginningSeen);
         private Barracks TrainingBarracks => barracksSlot == null || barracksSlot.PlacedBuilding == null ? null : barracksSlot.PlacedBuilding.GetComponent<Barracks>();
         private bool WallsBuilt => wallsSlot != null && wallsSlot.IsBuilt;
         private bool Day2SquadReady => day2Squad != null;

@@ -42,6 +42,7 @@ namespace TheLastFort.Player
             };
             Engine.Logged += (type, message) => Heard.Add("[" + type + "] " + message);
             Engine.RegisterScene(MainMenuScene.Path, MainMenuScene.Build);
+            Engine.RegisterScene(GameScene.Path, GameScene.Build);
             UnityEngine.SceneManagement.SceneManager.LoadScene(MainMenuScene.Path);
             Engine.LoadPendingScene();
             Frames(1);

@@ -61,11 +61,10 @@ namespace TheLastFort.Tests
         }
 
         [Fact]
-        public void NewGameWithoutProgressAsksForTheGameSceneAtOnce()
+        public void NewGameWithoutProgressOpensTheCampAtOnce()
         {
-            var session = new Session().Start().Run("wait 0.5", "click NewGameButton");
-            Assert.DoesNotContain(session.Screen, l => l.Contains("ConfirmButton"));
-            Assert.Contains(session.Screen, l => l.StartsWith("text StatusText: Не удалось начать игру") && l.Contains("SampleScene"));
+            var session = new Session().Start().Run("wait 0.5", "click NewGameButton", "wait 0.2");
+            Assert.Contains("text PhaseText: День 1 · Подготовка", session.Screen);
         }
 
         [Fact]
@@ -74,6 +73,7 @@ namespace TheLastFort.Tests
             var session = new Session();
             WriteSave(session, Checkpoint);
             WriteSave(session, Checkpoint + ".bak");
+            string saved = File.ReadAllText(session.SavePath(Checkpoint));
             session.Start().Run("click NewGameButton");
             Assert.Contains("button ConfirmButton [Начать заново]", session.Screen);
             session.Run("click CancelConfirmButton");
@@ -81,8 +81,9 @@ namespace TheLastFort.Tests
             Assert.True(File.Exists(session.SavePath(Checkpoint)));
 
             session.Run("click NewGameButton", "click ConfirmButton");
-            Assert.False(File.Exists(session.SavePath(Checkpoint)));
-            Assert.False(File.Exists(session.SavePath(Checkpoint + ".bak")));
+            Assert.Contains("text PhaseText: День 1 · Подготовка", session.Screen);
+            Assert.False(File.Exists(session.SavePath(Checkpoint + ".bak")) && File.ReadAllText(session.SavePath(Checkpoint + ".bak")) == saved);
+            Assert.False(File.Exists(session.SavePath(Checkpoint)) && File.ReadAllText(session.SavePath(Checkpoint)) == saved);
         }
 
         [Fact]

@@ -32,6 +32,12 @@ namespace TheLastFort.Tests
             return this;
         }
 
+        /// <summary>Starts at the menu and opens a new camp.</summary>
+        public Session NewCamp() => Start().Run("wait 0.3", "click NewGameButton", "wait 0.5");
+
+        /// <summary>The one live component of a type in the loaded scenes.</summary>
+        public static T Find<T>() where T : UnityEngine.Object => UnityEngine.Object.FindObjectsByType<T>(UnityEngine.FindObjectsSortMode.None).Single();
+
         public Session Run(params string[] commands)
         {
             foreach (string command in commands) Host.Execute(command);

@@ -89,7 +89,8 @@ namespace UnityEngine.InputSystem
             leftButton.Reset();
             rightButton.Reset();
             middleButton.Reset();
-            position.Set(Vector2.zero);
+            // The pointer rests in the middle of the window, away from the edges that pan the view.
+            position.Set(new Vector2(Screen.width / 2f, Screen.height / 2f));
             scroll.Set(Vector2.zero);
         }
 

@@ -135,8 +135,14 @@ namespace UnityEngine
                 float ex = Mathf.Asin(sinX) * Mathf.Rad2Deg;
                 float ey = Mathf.Atan2(2f * (w * y + x * z), 1f - 2f * (x * x + y * y)) * Mathf.Rad2Deg;
                 float ez = Mathf.Atan2(2f * (w * z + x * y), 1f - 2f * (x * x + z * z)) * Mathf.Rad2Deg;
-                return new Vector3(Mathf.Repeat(ex, 360f), Mathf.Repeat(ey, 360f), Mathf.Repeat(ez, 360f));
+                return new Vector3(Degrees(ex), Degrees(ey), Degrees(ez));
             }
+        }
+
+        private static float Degrees(float angle)
+        {
+            float wrapped = Mathf.Repeat(angle, 360f);
+            return wrapped > 359.995f ? 0f : wrapped;
         }
 
         public static Quaternion FromToRotation(Vector3 from, Vector3 to)

@@ -1,0 +1,178 @@
+using System;
+using System.Collections.Generic;
+using TMPro;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
+using static TheLastFort.Player.Scenes.GamePrefabs;
+using static TheLastFort.Player.Scenes.SceneKit;
+
+namespace TheLastFort.Player.Scenes
+{
+    /// <summary>Assets/Scenes/SampleScene.unity, the camp, built in code in the order of its dependencies.</summary>
+    public static class GameScene
+    {
+        public const string Path = "Assets/Scenes/SampleScene.unity";
+
+        public static void Build()
+        {
+            // ---- assets ----
+            var defense = Asset<CampfireDefenseSettings>("CampfireDefense");
+            var upgrades = Asset<CampfireUpgradeConfig>("CampfireUpgrades");
+            Set(upgrades.GetUpgrade(upgrades.UpgradeCount - 1), ("modelPrefab", CampfireModel("CampfireModel_Great", new Color(0.9f, 0.45f, 0.15f))));
+            var towerArcher = Asset<SoldierConfiguration>("TowerArcher");
+            ArrowProjectile arrow = Arrow();
+            var wallLevels = Asset<BuildingLevelConfiguration>("WallLevels");
+            var barracksLevels = Asset<BuildingLevelConfiguration>("BarracksLevels");
+            var towerLevels = Asset<BuildingLevelConfiguration>("TowerLevels");
+            var wallsDefinition = Asset<BuildingDefinition>("WallsBuilding");
+            var barracksDefinition = Asset<BuildingDefinition>("BarracksBuilding");
+            var towerDefinition = Asset<BuildingDefinition>("TowerBuilding");
+            Set(wallsDefinition, ("prefab", Walls(wallLevels, defense)), ("icon", Sprite("WallsIcon")));
+            Set(barracksDefinition, ("prefab", GamePrefabs.Barracks(barracksLevels, defense, Array.Empty<RecruitmentDefinition>())), ("icon", Sprite("BarracksIcon")));
+            Set(towerDefinition, ("prefab", Tower(towerLevels, defense, arrow, towerArcher)), ("icon", Sprite("TowerIcon")));
+            var waves = Asset<NightWaveConfiguration>("NightWaves");
+            var skybox = new Material(Shader.Find("Skybox/Procedural")) { name = "NightSky" };
+
+            // ---- world ----
+            GameObject ground = Go("Ground");
+            ground.layer = GroundLayer;
+            Box(ground, new Vector3(200f, 1f, 200f), new Vector3(0f, -0.5f, 0f));
+            Mesh("Grass", ground.transform, Material("Grass", new Color(0.25f, 0.35f, 0.2f)));
+            var sun = Go("Sun").AddComponent<Light>();
+            sun.type = LightType.Directional;
+            Add<GroundFollower>(Go("Woodpile"), ("groundLayers", (LayerMask)(1 << GroundLayer))).transform.position = new Vector3(2.5f, 1f, 2f);
+
+            GameObject fire = Go("Campfire");
+            var fireHealth = fire.AddComponent<Health>();
+            var campfire = Add<Campfire>(fire, ("health", fireHealth), ("defenseSettings", defense));
+            GameObject visualGo = Go("Visual", fire.transform);
+            GameObject model = Mesh("Model", visualGo.transform, Material("CampfireLogs", new Color(0.6f, 0.3f, 0.1f))).gameObject;
+            var visual = Add<CampfireVisual>(visualGo, ("modelInstance", model));
+            var campfireUpgrades = Add<CampfireUpgrades>(fire, ("campfire", campfire), ("visual", visual), ("configuration", upgrades));
+            var body = fire.AddComponent<CapsuleCollider>();
+            body.radius = 0.6f;
+            body.height = 1.2f;
+            body.center = new Vector3(0f, 0.6f, 0f);
+            GameObject flame = Mesh("Flame", fire.transform, Material("Flame", new Color(1f, 0.6f, 0.1f))).gameObject;
+            var areaLight = Go("AreaLight", fire.transform).AddComponent<Light>();
+            Transform lightArea = Mesh("LightArea", fire.transform, Material("LightArea", new Color(1f, 0.8f, 0.5f, 0.4f))).transform;
+            Add<CampfirePresentation>(fire, ("campfire", campfire), ("flameVisual", flame), ("areaLight", areaLight), ("lightArea", lightArea));
+            Add<CampfireDamageFlash>(fire, ("health", fireHealth), ("visual", visual));
+            HealthBar(fire.transform, defense, "health", fireHealth).transform.localPosition = new Vector3(0f, 2f, 0f);
+
+            GameObject grid = Go("NavigationGrid");
+            BoxCollider bounds = Box(grid, new Vector3(80f, 2f, 80f), new Vector3(0f, 1f, 0f));
+            bounds.enabled = false;
+            Add<SquadNavigationGrid>(grid, ("movementBounds", bounds), ("groundHeight", 0f));
+
+            var spawner = Add<SkeletonSpawner>(Go("Spawner"), ("target", campfire));
+            var cycle = Add<DayNightCycle>(Go("DayNightCycle"), ("campfire", campfire), ("spawner", spawner), ("configuration", waves));
+            Add<DayNightLighting>(Go("Lighting"), ("cycle", cycle), ("sun", sun), ("skyboxMaterial", skybox));
+
+            GameObject economy = Go("Economy");
+            var wallet = economy.AddComponent<CurrencyWallet>();
+            Set(wallet, ("startingBalance", 0));
+            var grant = Add<DebugCurrencyGrant>(economy, ("wallet", wallet));
+            Add<EnemyKillRewards>(economy, ("wallet", wallet));
+
+            Material locked = Material("SlotLocked", new Color(0.6f, 0.2f, 0.2f));
+            Material unlocked = Material("SlotUnlocked", new Color(0.3f, 0.7f, 0.3f));
+            BuildingSlot barracksSlot = Slot("Slot_Barracks", new Vector3(15f, 0f, 0f), "Казармы", barracksDefinition, campfireUpgrades, locked, unlocked, false);
+            BuildingSlot wallsSlot = Slot("Slot_Walls", new Vector3(0f, 0f, -13f), "Стены лагеря", wallsDefinition, campfireUpgrades, locked, unlocked, true,
+                Requirement(BuildingRequirement.RequirementType.BuildingOnSlot, requiredSlot: barracksSlot));
+            Slot("Slot_Tower", new Vector3(-15f, 0f, 0f), "Сторожевая башня", towerDefinition, campfireUpgrades, locked, unlocked, false,
+                Requirement(BuildingRequirement.RequirementType.CampfireLevel, campfire: campfireUpgrades, level: 2),
+                Requirement(BuildingRequirement.RequirementType.BuildingOnSlot, requiredSlot: wallsSlot));
+
+            // ---- UI ----
+            EventSystem eventSystem = Common.EventSystem();
+            RectTransform canvas = Canvas("HUD");
+            CampfireUpgradePanel panel = BuildingPanel(canvas, wallet, grant);
+
+            GameObject cameraGo = Go("Main Camera");
+            cameraGo.tag = "MainCamera";
+            cameraGo.transform.position = new Vector3(0f, 14f, -14f);
+            cameraGo.transform.rotation = Quaternion.LookRotation(-cameraGo.transform.position, Vector3.up);
+            var camera = cameraGo.AddComponent<Camera>();
+            var cameraController = Add<StrategyCameraController>(cameraGo, ("viewCamera", camera), ("orbitTarget", fire.transform),
+                ("panel", panel), ("eventSystem", eventSystem), ("terrainLayers", (LayerMask)(1 << GroundLayer)));
+
+            Add<CampfireSelection>(Go("Controls"), ("worldCamera", camera), ("cameraController", cameraController),
+                ("panel", panel), ("eventSystem", eventSystem));
+
+            GameObject hud = Go("DayNightHUD", canvas);
+            Add<DayNightHUD>(hud, ("cycle", cycle), ("buildingPanel", panel),
+                ("phaseText", Text("PhaseText", hud.transform)), ("statusText", Text("StatusText", hud.transform)),
+                ("startNightButton", Button("StartNightButton", hud.transform, "Начать ночь")),
+                ("phaseIcon", Image("PhaseIcon", hud.transform)), ("dayIcon", Sprite("DayIcon")), ("nightIcon", Sprite("NightIcon")));
+
+            GameSettings settings = Common.Settings();
+            Common.MusicPlayer();
+        }
+
+        private static BuildingRequirement Requirement(BuildingRequirement.RequirementType type, CampfireUpgrades campfire = null,
+            int level = 2, BuildingSlot requiredSlot = null)
+        {
+            var requirement = new BuildingRequirement();
+            Set(requirement, ("type", type), ("minimumCampfireLevel", level), ("campfire", campfire), ("requiredSlot", requiredSlot));
+            return requirement;
+        }
+
+        /// <summary>
+        /// A building plot: its marker with a flat selection collider, and the point the building
+        /// stands on (the fire itself for the walls, which ring it).
+        /// </summary>
+        private static BuildingSlot Slot(string name, Vector3 position, string displayName, BuildingDefinition definition,
+            CampfireUpgrades campfire, Material locked, Material unlocked, bool aroundFire, params BuildingRequirement[] requirements)
+        {
+            GameObject slot = Go(name);
+            slot.transform.position = position;
+            Transform spawnPoint = slot.transform;
+            if (aroundFire)
+            {
+                spawnPoint = Go("SpawnPoint", slot.transform).transform;
+                spawnPoint.position = campfire.transform.position;
+            }
+
+            // The plate always shows whether the plot is open; a tap on a locked one is swallowed.
+            MeshRenderer plate = Mesh("Plate", slot.transform, locked);
+            Box(plate.gameObject, new Vector3(3.4f, 0.02f, 3.4f), new Vector3(0f, 0.01f, 0f));
+            MeshRenderer marker = Mesh("Marker", slot.transform, unlocked);
+            BoxCollider selection = Box(marker.gameObject, new Vector3(3f, 0.04f, 3f), new Vector3(0f, 0.02f, 0f));
+            return Add<BuildingSlot>(slot, ("displayName", displayName), ("definition", definition),
+                ("requirements", new List<BuildingRequirement>(requirements)), ("campfire", campfire), ("spawnPoint", spawnPoint),
+                ("emptyMarker", marker.gameObject), ("selectionCollider", selection), ("markerRenderers", new Renderer[] { plate, marker }),
+                ("lockedMaterial", locked), ("unlockedMaterial", unlocked));
+        }
+
+        /// <summary>The campfire, construction and recruitment panel, with the ash balance beside it.</summary>
+        private static CampfireUpgradePanel BuildingPanel(Transform canvas, CurrencyWallet wallet, DebugCurrencyGrant grant)
+        {
+            GameObject go = Go("BuildingPanel", canvas);
+            TMP_Text balance = Text("BalanceText", go.transform);
+            TMP_Text grantHint = Text("GrantHintText", go.transform);
+            CanvasGroup window = Window("BuildingWindow", go.transform);
+            Transform w = window.transform;
+            Image backdrop = Image("Backdrop", w);
+            var recruitButtons = new[] { Button("RecruitType1Button", w, ""), Button("RecruitType2Button", w, "") };
+            var recruitLabels = new[] { recruitButtons[0].GetComponentInChildren<TMP_Text>(true), recruitButtons[1].GetComponentInChildren<TMP_Text>(true) };
+            Button barracksUpgrade = Button("BarracksUpgradeButton", w, "");
+            Button upgrade = Button("UpgradeButton", w, "");
+            return Add<CampfireUpgradePanel>(go,
+                ("selectionIcon", Image("SelectionIcon", w)), ("actionIcon", Image("ActionIcon", w)), ("costIcon", Image("CostIcon", w)),
+                ("campfireIcon", Sprite("CampfireIcon")), ("upgradeIcon", Sprite("UpgradeIcon")), ("recruitIcon", Sprite("RecruitIcon")),
+                ("wallet", wallet), ("currencyGrant", grant), ("window", window), ("cameraPassThroughBackdrop", backdrop),
+                ("balanceText", balance), ("grantHintText", grantHint),
+                ("sectionLabelText", Text("SectionLabel", w)), ("titleText", Text("TitleText", w)),
+                ("panelBalanceText", Text("PanelBalanceText", w)), ("upgradeTitleText", Text("UpgradeTitleText", w)),
+                ("descriptionText", Text("DescriptionText", w)), ("statsText", Text("StatsText", w)),
+                ("costText", Text("CostText", w)), ("statusText", Text("PanelStatusText", w)),
+                ("recruitTypeButtons", recruitButtons), ("recruitTypeLabels", recruitLabels),
+                ("barracksUpgradeButton", barracksUpgrade), ("barracksUpgradeLabel", barracksUpgrade.GetComponentInChildren<TMP_Text>(true)),
+                ("barracksUpgradeHint", Text("BarracksUpgradeHint", w)),
+                ("upgradeButton", upgrade), ("upgradeButtonText", upgrade.GetComponentInChildren<TMP_Text>(true)),
+                ("closeButton", Button("CloseButton", w, "Закрыть")));
+        }
+    }
+}

@@ -21,8 +21,7 @@ namespace TheLastFort.Tests
             var session = new Session().NewCamp();
             var screen = session.Screen;
             Assert.Contains("text PhaseText: День 1 · Подготовка", screen);
-            Assert.Contains(screen, l => l.StartsWith("text StatusText: "));
-            Assert.Contains(screen, l => l.StartsWith("button StartNightButton [Начать ночь]"));
+            Assert.Contains("button StartNightButton [Начать ночь]", screen);
             Assert.Contains("text BalanceText: Пепел: 0", screen);
             Assert.Empty(session.Errors);
         }

@@ -179,6 +179,46 @@ namespace TheLastFort.Player.Scenes
             return root;
         }
 
+        /// <summary>A soldier: health, the unit, its body, a selection ring, the rig, a bar and its sounds.</summary>
+        public static SoldierUnit Soldier(string name, SoldierConfiguration configuration, CampfireDefenseSettings steps, ArrowProjectile arrow)
+        {
+            GameObject root = Prefab(name);
+            var health = root.AddComponent<Health>();
+            var body = root.AddComponent<CapsuleCollider>();
+            body.center = new Vector3(0f, 0.9f, 0f);
+            GameObject ring = Mesh("SelectionRing", root.transform, Material("SelectionRing", new Color(1f, 0.85f, 0.3f))).gameObject;
+            SkeletonAnimation rig = Rig(root.transform, out Transform hand);
+            HealthBar(root.transform, steps, "health", health, 5).transform.localPosition = new Vector3(0f, 2.2f, 0f);
+            Add<ActorAudio>(root, ("health", health));
+            var unit = Add<SoldierUnit>(root, ("health", health), ("skeletonAnimation", rig), ("selectionRing", ring), ("configuration", configuration));
+            if (configuration.ranged)
+                Set(unit, ("arrowSpawn", Go("ArrowSpawn", hand).transform), ("arrowPrefab", arrow));
+            return unit;
+        }
+
+        /// <summary>A squad: no soldiers inside (the barracks adds them) and its bar on a child.</summary>
+        public static SoldierSquad Squad(string name, string displayName, string typeId, SoldierUnit recovery, CampfireDefenseSettings steps)
+        {
+            GameObject root = Prefab(name);
+            var squad = Add<SoldierSquad>(root, ("displayName", displayName), ("unitTypeId", typeId),
+                ("portrait", Sprite(name + "Portrait")), ("recoveryPrefab", recovery));
+            HealthBar(root.transform, steps, "squad", squad).name = "SquadBar";
+            return squad;
+        }
+
+        /// <summary>A skeleton of one kind: health, the attacker with its archetype, its body, the rig, a bar and its sounds.</summary>
+        public static SkeletonAttacker Enemy(EnemyArchetype archetype, CampfireDefenseSettings steps)
+        {
+            GameObject root = Prefab("Enemy_" + archetype.kind);
+            var health = root.AddComponent<Health>();
+            var body = root.AddComponent<CapsuleCollider>();
+            body.center = new Vector3(0f, 0.9f, 0f);
+            SkeletonAnimation rig = Rig(root.transform, out _);
+            HealthBar(root.transform, steps, "health", health, 5).transform.localPosition = new Vector3(0f, 2.2f, 0f);
+            Add<ActorAudio>(root, ("health", health));
+            return Add<SkeletonAttacker>(root, ("health", health), ("skeletonAnimation", rig), ("archetype", archetype));
+        }
+
         /// <summary>The larger fire that an upgrade brings.</summary>
         public static GameObject CampfireModel(string name, Color color)
         {

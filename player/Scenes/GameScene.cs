@@ -22,6 +22,7 @@ namespace TheLastFort.Player.Scenes
             Set(upgrades.GetUpgrade(upgrades.UpgradeCount - 1), ("modelPrefab", CampfireModel("CampfireModel_Great", new Color(0.9f, 0.45f, 0.15f))));
             var towerArcher = Asset<SoldierConfiguration>("TowerArcher");
             ArrowProjectile arrow = Arrow();
+            var recruitments = new[] { Recruitment("Swords", "Мечники", defense, arrow), Recruitment("Archers", "Лучники", defense, arrow) };
             var wallLevels = Asset<BuildingLevelConfiguration>("WallLevels");
             var barracksLevels = Asset<BuildingLevelConfiguration>("BarracksLevels");
             var towerLevels = Asset<BuildingLevelConfiguration>("TowerLevels");
@@ -29,9 +30,13 @@ namespace TheLastFort.Player.Scenes
             var barracksDefinition = Asset<BuildingDefinition>("BarracksBuilding");
             var towerDefinition = Asset<BuildingDefinition>("TowerBuilding");
             Set(wallsDefinition, ("prefab", Walls(wallLevels, defense)), ("icon", Sprite("WallsIcon")));
-            Set(barracksDefinition, ("prefab", GamePrefabs.Barracks(barracksLevels, defense, Array.Empty<RecruitmentDefinition>())), ("icon", Sprite("BarracksIcon")));
+            Set(barracksDefinition, ("prefab", GamePrefabs.Barracks(barracksLevels, defense, recruitments)), ("icon", Sprite("BarracksIcon")));
             Set(towerDefinition, ("prefab", Tower(towerLevels, defense, arrow, towerArcher)), ("icon", Sprite("TowerIcon")));
             var waves = Asset<NightWaveConfiguration>("NightWaves");
+            Set(waves, ("enemyPrefab", Enemy(Asset<EnemyArchetype>("SkeletonEnemy"), defense)),
+                ("fastPrefab", Enemy(Asset<EnemyArchetype>("FastEnemy"), defense)),
+                ("heavyPrefab", Enemy(Asset<EnemyArchetype>("HeavyEnemy"), defense)),
+                ("siegePrefab", Enemy(Asset<EnemyArchetype>("SiegeEnemy"), defense)));
             var skybox = new Material(Shader.Find("Skybox/Procedural")) { name = "NightSky" };
 
             // ---- world ----
@@ -39,6 +44,11 @@ namespace TheLastFort.Player.Scenes
             ground.layer = GroundLayer;
             Box(ground, new Vector3(200f, 1f, 200f), new Vector3(0f, -0.5f, 0f));
             Mesh("Grass", ground.transform, Material("Grass", new Color(0.25f, 0.35f, 0.2f)));
+            // A boulder too big to stand on: squads walk around it, and no route leads onto it.
+            GameObject boulder = Go("Boulder");
+            boulder.transform.position = new Vector3(-12f, 0f, 18f);
+            Box(boulder, new Vector3(8f, 2.5f, 8f), new Vector3(0f, 1.25f, 0f));
+            Mesh("Rock", boulder.transform, Material("Rock", new Color(0.4f, 0.4f, 0.42f)));
             var sun = Go("Sun").AddComponent<Light>();
             sun.type = LightType.Directional;
             Add<GroundFollower>(Go("Woodpile"), ("groundLayers", (LayerMask)(1 << GroundLayer))).transform.position = new Vector3(2.5f, 1f, 2f);
@@ -69,6 +79,11 @@ namespace TheLastFort.Player.Scenes
             var spawner = Add<SkeletonSpawner>(Go("Spawner"), ("target", campfire));
             var cycle = Add<DayNightCycle>(Go("DayNightCycle"), ("campfire", campfire), ("spawner", spawner), ("configuration", waves));
             Add<DayNightLighting>(Go("Lighting"), ("cycle", cycle), ("sun", sun), ("skyboxMaterial", skybox));
+            GameObject approach = Go("ApproachMarkers");
+            var markers = new Transform[8];
+            for (int i = 0; i < markers.Length; i++)
+                markers[i] = Mesh("Marker" + i, approach.transform, Material("ApproachMarker", new Color(0.9f, 0.2f, 0.15f))).transform;
+            Add<EnemyApproachMarkers>(approach, ("cycle", cycle), ("markers", markers));
 
             GameObject economy = Go("Economy");
             var wallet = economy.AddComponent<CurrencyWallet>();
@@ -98,8 +113,12 @@ namespace TheLastFort.Player.Scenes
             var cameraController = Add<StrategyCameraController>(cameraGo, ("viewCamera", camera), ("orbitTarget", fire.transform),
                 ("panel", panel), ("eventSystem", eventSystem), ("terrainLayers", (LayerMask)(1 << GroundLayer)));
 
-            Add<CampfireSelection>(Go("Controls"), ("worldCamera", camera), ("cameraController", cameraController),
-                ("panel", panel), ("eventSystem", eventSystem));
+            GameObject controls = Go("Controls");
+            var commander = Add<SquadCommander>(controls, ("worldCamera", camera), ("cameraController", cameraController),
+                ("eventSystem", eventSystem), ("panel", panel), ("selectionLabel", Text("SelectionLabel", canvas)));
+            Add<CampfireSelection>(controls, ("worldCamera", camera), ("cameraController", cameraController),
+                ("panel", panel), ("eventSystem", eventSystem), ("squadCommander", commander));
+            SquadHud(canvas, commander, defense);
 
             GameObject hud = Go("DayNightHUD", canvas);
             Add<DayNightHUD>(hud, ("cycle", cycle), ("buildingPanel", panel),
@@ -107,8 +126,49 @@ namespace TheLastFort.Player.Scenes
                 ("startNightButton", Button("StartNightButton", hud.transform, "Начать ночь")),
                 ("phaseIcon", Image("PhaseIcon", hud.transform)), ("dayIcon", Sprite("DayIcon")), ("nightIcon", Sprite("NightIcon")));
 
+            GameObject defeat = Go("Defeat", canvas);
+            CanvasGroup defeatWindow = Window("DefeatWindow", defeat.transform);
+            Text("DefeatTitle", defeatWindow.transform, "Костёр погас");
+            Add<DefeatPanel>(defeat, ("campfire", campfire), ("window", defeatWindow),
+                ("restartButton", Button("RestartButton", defeatWindow.transform, "Начать день заново")),
+                ("descriptionText", Text("DefeatDescription", defeatWindow.transform)), ("upgradePanel", panel),
+                ("eventSystem", eventSystem), ("blockedControls", new Behaviour[] { controls.GetComponent<CampfireSelection>(), commander }));
+
             GameSettings settings = Common.Settings();
             Common.MusicPlayer();
+        }
+
+        /// <summary>A recruitment with its soldier profile, soldier prefab and squad prefab.</summary>
+        private static RecruitmentDefinition Recruitment(string name, string squadName, CampfireDefenseSettings defense, ArrowProjectile arrow)
+        {
+            var configuration = Asset<SoldierConfiguration>(name);
+            SoldierUnit soldier = Soldier("Soldier_" + name, configuration, defense, arrow);
+            var recruitment = Asset<RecruitmentDefinition>(name + "Recruitment");
+            recruitment.soldierPrefab = soldier;
+            recruitment.squadPrefab = Squad("Squad_" + name, squadName, configuration.typeId, soldier, defense);
+            return recruitment;
+        }
+
+        /// <summary>The selected squads' cards, their template, and the box-selection frame.</summary>
+        private static void SquadHud(RectTransform canvas, SquadCommander commander, CampfireDefenseSettings defense)
+        {
+            GameObject go = Go("SquadHUD", canvas);
+            CanvasGroup window = Window("SquadWindow", go.transform);
+            RectTransform content = Ui("Content", window.transform, 600f, 400f);
+            GameObject template = Ui("CardTemplate", content, 280f, 90f).gameObject;
+            RectTransform fill = Image("HealthFill", template.transform).rectTransform;
+            var card = Add<SquadSelectionCard>(template, ("portrait", Image("Portrait", template.transform)),
+                ("nameText", Text("NameText", template.transform)), ("healthText", Text("HealthText", template.transform)),
+                ("stateText", Text("StateText", template.transform)), ("healthFill", fill),
+                ("stateIcon", Image("StateIcon", template.transform)), ("waitingIcon", Sprite("WaitingIcon")),
+                ("movingIcon", Sprite("MovingIcon")), ("combatIcon", Sprite("CombatIcon")), ("stepSettings", defense));
+            template.SetActive(false);
+            RectTransform layer = Ui("SelectionLayer", canvas, Screen.width, Screen.height);
+            Image frame = Image("SelectionFrame", layer);
+            frame.raycastTarget = false;
+            frame.gameObject.SetActive(false);
+            Add<SquadSelectionHUD>(go, ("commander", commander), ("window", window), ("content", content),
+                ("cardTemplate", card), ("selectionFrame", frame.rectTransform), ("canvas", canvas.GetComponent<Canvas>()));
         }
 
         private static BuildingRequirement Requirement(BuildingRequirement.RequirementType type, CampfireUpgrades campfire = null,

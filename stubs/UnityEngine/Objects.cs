@@ -233,11 +233,18 @@ namespace UnityEngine
 
     public class Transform : Component, IEnumerable
     {
+        private static int changes;
         [NonSerialized] internal Transform parentTransform;
         [NonSerialized] internal readonly List<Transform> children = new List<Transform>();
         internal Vector3 localPositionValue;
         internal Quaternion localRotationValue = Quaternion.identity;
         internal Vector3 localScaleValue = Vector3.one;
+
+        // The world pose is cached until this transform or one of its parents changes.
+        [NonSerialized] internal int version = ++changes;
+        [NonSerialized] private int cachedVersion = -1;
+        [NonSerialized] private Vector3 worldPosition, worldScale;
+        [NonSerialized] private Quaternion worldRotation;
 
         public Transform parent => parentTransform;
         public Transform root => parentTransform == null ? this : parentTransform.root;
@@ -245,59 +252,115 @@ namespace UnityEngine
         public Transform GetChild(int index) => children[index];
         public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
 
+        internal void Changed()
+        {
+            version = ++changes;
+            foreach (Component component in gameObject.components)
+                if (component is Collider collider) ColliderIndex.MarkDirty(collider);
+            foreach (Transform child in children) child.Changed();
+        }
+
+        private void Refresh()
+        {
+            if (cachedVersion == version) return;
+            if (parentTransform == null)
+            {
+                worldPosition = localPositionValue;
+                worldRotation = localRotationValue;
+                worldScale = localScaleValue;
+            }
+            else
+            {
+                worldPosition = parentTransform.TransformPoint(localPositionValue);
+                worldRotation = parentTransform.rotation * localRotationValue;
+                worldScale = Vector3.Scale(parentTransform.lossyScale, localScaleValue);
+            }
+
+            cachedVersion = version;
+        }
+
         public Vector3 localPosition
         {
             get => localPositionValue;
-            set => localPositionValue = value;
+            set
+            {
+                localPositionValue = value;
+                Changed();
+            }
         }
 
         public Quaternion localRotation
         {
             get => localRotationValue;
-            set => localRotationValue = value;
+            set
+            {
+                localRotationValue = value;
+                Changed();
+            }
         }
 
         public Vector3 localScale
         {
             get => localScaleValue;
-            set => localScaleValue = value;
+            set
+            {
+                localScaleValue = value;
+                Changed();
+            }
         }
 
         public Vector3 localEulerAngles
         {
             get => localRotationValue.eulerAngles;
-            set => localRotationValue = Quaternion.Euler(value);
+            set => localRotation = Quaternion.Euler(value);
         }
 
         public Vector3 position
         {
-            get => parentTransform == null ? localPositionValue : parentTransform.TransformPoint(localPositionValue);
-            set => localPositionValue = parentTransform == null ? value : parentTransform.InverseTransformPoint(value);
+            get
+            {
+                Refresh();
+                return worldPosition;
+            }
+            set => localPosition = parentTransform == null ? value : parentTransform.InverseTransformPoint(value);
         }
 
         public Quaternion rotation
         {
-            get => parentTransform == null ? localRotationValue : parentTransform.rotation * localRotationValue;
-            set => localRotationValue = parentTransform == null ? value : Quaternion.Inverse(parentTransform.rotation) * value;
+            get
+            {
+                Refresh();
+                return worldRotation;
+            }
+            set => localRotation = parentTransform == null ? value : Quaternion.Inverse(parentTransform.rotation) * value;
         }
 
         public Vector3 eulerAngles => rotation.eulerAngles;
-        public Vector3 lossyScale => parentTransform == null ? localScaleValue : Vector3.Scale(parentTransform.lossyScale, localScaleValue);
+
+        public Vector3 lossyScale
+        {
+            get
+            {
+                Refresh();
+                return worldScale;
+            }
+        }
+
         public Vector3 forward => rotation * Vector3.forward;
         public Vector3 right => rotation * Vector3.right;
         public Vector3 up => rotation * Vector3.up;
 
         public Vector3 TransformPoint(Vector3 p)
         {
-            Vector3 local = localPositionValue + localRotationValue * Vector3.Scale(localScaleValue, p);
-            return parentTransform == null ? local : parentTransform.TransformPoint(local);
+            Refresh();
+            return worldPosition + worldRotation * Vector3.Scale(worldScale, p);
         }
 
         public Vector3 InverseTransformPoint(Vector3 p)
         {
-            Vector3 inParent = parentTransform == null ? p : parentTransform.InverseTransformPoint(p);
-            Vector3 v = Quaternion.Inverse(localRotationValue) * (inParent - localPositionValue);
-            return new Vector3(Divide(v.x, localScaleValue.x), Divide(v.y, localScaleValue.y), Divide(v.z, localScaleValue.z));
+            Refresh();
+            Vector3 v = Quaternion.Inverse(worldRotation) * (p - worldPosition);
+            return new Vector3(Divide(v.x, worldScale.x), Divide(v.y, worldScale.y), Divide(v.z, worldScale.z));
         }
 
         private static float Divide(float a, float b) => b == 0f ? 0f : a / b;
@@ -312,6 +375,7 @@ namespace UnityEngine
         {
             localPositionValue = p;
             localRotationValue = r;
+            Changed();
         }
 
         public void SetParent(Transform newParent) => SetParent(newParent, true);
@@ -327,6 +391,7 @@ namespace UnityEngine
             if (parentTransform != null) parentTransform.children.Remove(this);
             else Engine.RemoveRoot(this);
             parentTransform = newParent;
+            Changed();
             if (newParent != null) newParent.children.Add(this);
             else
             {
@@ -339,7 +404,7 @@ namespace UnityEngine
                 position = worldPosition;
                 rotation = worldRotation;
                 Vector3 parentScale = newParent == null ? Vector3.one : newParent.lossyScale;
-                localScaleValue = new Vector3(Divide(worldScale.x, parentScale.x), Divide(worldScale.y, parentScale.y), Divide(worldScale.z, parentScale.z));
+                localScale = new Vector3(Divide(worldScale.x, parentScale.x), Divide(worldScale.y, parentScale.y), Divide(worldScale.z, parentScale.z));
             }
 
             if (wasActive != gameObject.activeInHierarchy) Engine.HierarchyActivityChanged(gameObject);

@@ -17,8 +17,20 @@ namespace TheLastFort.Player.Scenes
         public static GameAudioLibrary AudioLibrary()
         {
             var library = Asset<GameAudioLibrary>("GameAudio");
+            library.dayMusic = Clip("dayMusic");
+            library.nightMusic = Clip("nightMusic");
             library.menuMusic = Clip("menuMusic");
+            library.dayAmbience = Clip("dayAmbience");
             library.nightAmbience = Clip("nightAmbience");
+            library.campfireLoop = Clip("campfireLoop");
+            library.battleLoop = Clip("battleLoop");
+            library.crowdBattleLoop = Clip("crowdBattleLoop");
+            foreach (GameSound sound in System.Enum.GetValues(typeof(GameSound)))
+            {
+                string name = char.ToLowerInvariant(sound.ToString()[0]) + sound.ToString().Substring(1);
+                library.Get(sound).clips = new[] { Clip(name, 0.6f) };
+            }
+
             return library;
         }
 

@@ -120,11 +120,19 @@ namespace TheLastFort.Player.Scenes
                 ("panel", panel), ("eventSystem", eventSystem), ("squadCommander", commander));
             SquadHud(canvas, commander, defense);
 
-            GameObject hud = Go("DayNightHUD", canvas);
-            Add<DayNightHUD>(hud, ("cycle", cycle), ("buildingPanel", panel),
-                ("phaseText", Text("PhaseText", hud.transform)), ("statusText", Text("StatusText", hud.transform)),
-                ("startNightButton", Button("StartNightButton", hud.transform, "Начать ночь")),
-                ("phaseIcon", Image("PhaseIcon", hud.transform)), ("dayIcon", Sprite("DayIcon")), ("nightIcon", Sprite("NightIcon")));
+            GameObject hudGo = Go("DayNightHUD", canvas);
+            var hud = Add<DayNightHUD>(hudGo, ("cycle", cycle), ("buildingPanel", panel),
+                ("phaseText", Text("PhaseText", hudGo.transform)), ("statusText", Text("StatusText", hudGo.transform)),
+                ("startNightButton", Button("StartNightButton", hudGo.transform, "Начать ночь")),
+                ("phaseIcon", Image("PhaseIcon", hudGo.transform)), ("dayIcon", Sprite("DayIcon")), ("nightIcon", Sprite("NightIcon")));
+
+            GameSettings settings = Common.Settings();
+            Common.MusicPlayer();
+            GameSettingsPanel settingsPanel = Common.SettingsPanel(canvas, settings);
+            GameObject savesGo = Go("Saves", canvas);
+            var saves = Add<RunSaveController>(savesGo, ("dayNightHud", hud), ("wallet", wallet), ("commander", commander));
+            GamePauseMenu pause = PauseMenu(canvas, settings, saves, panel, settingsPanel);
+            var speed = SpeedControl(canvas, panel);
 
             GameObject defeat = Go("Defeat", canvas);
             CanvasGroup defeatWindow = Window("DefeatWindow", defeat.transform);
@@ -132,10 +140,117 @@ namespace TheLastFort.Player.Scenes
             Add<DefeatPanel>(defeat, ("campfire", campfire), ("window", defeatWindow),
                 ("restartButton", Button("RestartButton", defeatWindow.transform, "Начать день заново")),
                 ("descriptionText", Text("DefeatDescription", defeatWindow.transform)), ("upgradePanel", panel),
-                ("eventSystem", eventSystem), ("blockedControls", new Behaviour[] { controls.GetComponent<CampfireSelection>(), commander }));
+                ("eventSystem", eventSystem), ("blockedControls", new Behaviour[] { controls.GetComponent<CampfireSelection>(), commander, speed }));
+            Button("NewCampButton", defeatWindow.transform, "Новый лагерь").onClick.AddListener(pause.ConfirmNewCamp);
 
-            GameSettings settings = Common.Settings();
-            Common.MusicPlayer();
+            GameStory story = Story(canvas, hud, panel, pause);
+            TutorialController tutorial = Tutorial(canvas, hud, story, wallet, panel, barracksSlot, wallsSlot, commander,
+                barracksDefinition, wallsDefinition, recruitments);
+            Set(saves, ("story", story), ("tutorial", tutorial));
+            Go("WebPlatform").AddComponent<WebPlatform>();
+
+            // ---- sound ----
+            GameAudioLibrary library = Common.AudioLibrary();
+            var fireSound = fire.AddComponent<AudioSource>();
+            Add<SpatialAudioEmitter>(fire, ("source", fireSound), ("campfire", true));
+            Add<ActorAudio>(fire, ("health", fireHealth));
+            GameObject director = Go("AudioDirector");
+            var ambience = director.AddComponent<AudioSource>();
+            var ui = director.AddComponent<AudioSource>();
+            var battle = Go("Battle", director.transform).AddComponent<AudioSource>();
+            var crowd = Go("Crowd", director.transform).AddComponent<AudioSource>();
+            var voices = new AudioSource[8];
+            for (int i = 0; i < voices.Length; i++) voices[i] = Go("EffectVoice" + i, director.transform).AddComponent<AudioSource>();
+            Add<GameAudioDirector>(director, ("settings", settings), ("dayNightHud", hud), ("library", library),
+                ("ambienceSource", ambience), ("uiSource", ui), ("battleSource", battle), ("crowdSource", crowd), ("effectVoices", voices));
+        }
+
+        /// <summary>The pause button and window, its confirmation, and the settings panel over the game.</summary>
+        private static GamePauseMenu PauseMenu(RectTransform canvas, GameSettings settings, RunSaveController saves,
+            CampfireUpgradePanel panel, GameSettingsPanel settingsPanel)
+        {
+            GameObject go = Go("Pause", canvas);
+            Button pauseButton = Button("PauseButton", go.transform, "Пауза");
+            CanvasGroup window = Window("PauseWindow", go.transform);
+            Text("PauseTitle", window.transform, "Пауза");
+            TMP_Text status = Text("PauseStatusText", window.transform);
+            Button resume = Button("ResumeButton", window.transform, "Продолжить");
+            Button settingsButton = Button("SettingsButton", window.transform, "Настройки");
+            Button load = Button("LoadButton", window.transform, "Загрузить начало дня");
+            Button reset = Button("ResetButton", window.transform, "Сбросить прогресс");
+            Button quit = Button("QuitButton", window.transform, "Выйти в меню");
+            CanvasGroup confirm = Window("PauseConfirmWindow", go.transform);
+            TMP_Text confirmText = Text("PauseConfirmText", confirm.transform);
+            Button confirmButton = Button("PauseConfirmButton", confirm.transform, "Подтвердить");
+            Button cancel = Button("PauseCancelButton", confirm.transform, "Отмена");
+            return Add<GamePauseMenu>(go, ("settings", settings), ("saves", saves), ("buildingPanel", panel),
+                ("pauseWindow", window), ("settingsWindow", settingsPanel.GetComponent<CanvasGroup>()), ("confirmWindow", confirm),
+                ("statusText", status), ("confirmText", confirmText), ("pauseButton", pauseButton), ("resumeButton", resume),
+                ("settingsButton", settingsButton), ("loadButton", load), ("resetButton", reset), ("quitButton", quit),
+                ("confirmButton", confirmButton), ("cancelConfirmButton", cancel), ("settingsPanel", settingsPanel));
+        }
+
+        /// <summary>Three speed buttons with their arrow icons and the speed text.</summary>
+        private static GameSpeedControl SpeedControl(RectTransform canvas, CampfireUpgradePanel panel)
+        {
+            GameObject go = Go("SpeedControl", canvas);
+            Transform controls = Ui("SpeedControls", go.transform);
+            var buttons = new Button[3];
+            for (int i = 0; i < 3; i++)
+            {
+                buttons[i] = Button("Speed" + (i + 1) + "Button", controls, "");
+                Set(Ui("Icon", buttons[i].transform).gameObject.AddComponent<GameSpeedIcon>(), ("arrows", i + 1));
+            }
+
+            return Add<GameSpeedControl>(go, ("controls", controls.gameObject), ("speedButtons", buttons),
+                ("speedText", Text("SpeedText", controls)), ("buildingPanel", panel),
+                ("normalSprite", Sprite("SpeedNormal")), ("activeSprite", Sprite("SpeedActive")));
+        }
+
+        /// <summary>The story's dialogue and victory windows.</summary>
+        private static GameStory Story(RectTransform canvas, DayNightHUD hud, CampfireUpgradePanel panel, GamePauseMenu pause)
+        {
+            var configuration = Asset<StoryConfiguration>("Story");
+            var speakers = new List<StoryConfiguration.SpeakerPortrait>();
+            foreach (var chapter in new[] { configuration.beginning, configuration.middle, configuration.ending })
+            foreach (var line in chapter.lines)
+                if (!speakers.Exists(p => p.speaker == line.speaker))
+                    speakers.Add(new StoryConfiguration.SpeakerPortrait { speaker = line.speaker, portrait = Sprite(line.speaker) });
+            configuration.portraits = speakers.ToArray();
+
+            GameObject go = Go("Story", canvas);
+            CanvasGroup dialogue = Window("DialogueWindow", go.transform);
+            Transform d = dialogue.transform;
+            CanvasGroup victory = Window("VictoryWindow", go.transform);
+            Transform v = victory.transform;
+            return Add<GameStory>(go, ("configuration", configuration), ("dayNightHud", hud), ("buildingPanel", panel),
+                ("pauseMenu", pause), ("dialogueWindow", dialogue), ("victoryWindow", victory),
+                ("chapterText", Text("ChapterText", d)), ("speakerPortrait", Image("SpeakerPortrait", d)),
+                ("speakerText", Text("SpeakerText", d)), ("lineText", Text("LineText", d)), ("progressText", Text("ProgressText", d)),
+                ("nextText", Text("NextText", d)), ("nextButton", Button("NextButton", d, "Далее")),
+                ("skipButton", Button("SkipButton", d, "Пропустить")),
+                ("victoryTitle", Text("VictoryTitle", v)), ("victoryDescription", Text("VictoryDescription", v)),
+                ("newCampButton", Button("StoryNewCampButton", v, "Новый лагерь")), ("menuButton", Button("MenuButton", v, "В меню")));
+        }
+
+        /// <summary>The tutorial window with its nine task lines, and the guide arrow on the canvas itself.</summary>
+        private static TutorialController Tutorial(RectTransform canvas, DayNightHUD hud, GameStory story, CurrencyWallet wallet,
+            CampfireUpgradePanel panel, BuildingSlot barracksSlot, BuildingSlot wallsSlot, SquadCommander commander,
+            BuildingDefinition barracks, BuildingDefinition walls, RecruitmentDefinition[] recruitments)
+        {
+            var configuration = Asset<TutorialConfiguration>("Tutorial");
+            Set(configuration, ("barracks", barracks), ("walls", walls), ("recruitment", recruitments[0]), ("day2Recruitment", recruitments[1]));
+            GameObject go = Go("Tutorial", canvas);
+            CanvasGroup window = Window("TutorialWindow", go.transform);
+            var tasks = new TMP_Text[9];
+            TMP_Text title = Text("TutorialTitle", window.transform);
+            for (int i = 0; i < tasks.Length; i++) tasks[i] = Text("Task" + (i + 1), window.transform);
+            TMP_Text hint = Text("TutorialHint", window.transform);
+            var arrow = Ui("GuideArrow", canvas, 40f, 60f).gameObject.AddComponent<TutorialGuideArrow>();
+            return Add<TutorialController>(go, ("configuration", configuration), ("dayNightHud", hud), ("story", story),
+                ("wallet", wallet), ("buildingPanel", panel), ("barracksSlot", barracksSlot), ("wallsSlot", wallsSlot),
+                ("commander", commander), ("window", window), ("titleText", title), ("hintText", hint), ("taskTexts", tasks),
+                ("guideArrow", arrow));
         }
 
         /// <summary>A recruitment with its soldier profile, soldier prefab and squad prefab.</summary>

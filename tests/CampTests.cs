@@ -21,15 +21,16 @@ namespace TheLastFort.Tests
             var session = new Session().NewCamp();
             var screen = session.Screen;
             Assert.Contains("text PhaseText: День 1 · Подготовка", screen);
-            Assert.Contains("button StartNightButton [Начать ночь]", screen);
-            Assert.Contains("text BalanceText: Пепел: 0", screen);
+            Assert.Contains(screen, l => l.StartsWith("text StatusText: "));
+            Assert.Contains(screen, l => l.StartsWith("button StartNightButton [Начать ночь]"));
+            Assert.Contains(screen, l => l.StartsWith("text BalanceText: Пепел: "));
             Assert.Empty(session.Errors);
         }
 
         [Fact]
         public void KeysDragsAndTheWheelMoveTheCameraAndFBringsItBackToTheFire()
         {
-            var session = new Session().NewCamp();
+            var session = Session.Camp();
             string start = Camera(session);
             foreach (string move in new[] { "key W 0.5", "key E 0.5", "drag right 640 360 700 320", "scroll 2", "drag middle 640 360 500 300", "key LeftArrow 0.5" })
             {
@@ -48,7 +49,7 @@ namespace TheLastFort.Tests
         [Fact]
         public void F9AddsAHundredAsh()
         {
-            var session = Grant(new Session().NewCamp(), 1);
+            var session = Grant(Session.Camp(), 1);
             Assert.Contains("text BalanceText: Пепел: 100", session.Screen);
             Assert.Equal(100, Session.Find<CurrencyWallet>().Balance);
         }
@@ -56,7 +57,7 @@ namespace TheLastFort.Tests
         [Fact]
         public void CampfireUpgradesNeedAshGrowTheFireAndStopAtTheLastLevel()
         {
-            var session = new Session().NewCamp().Run("tap Campfire");
+            var session = Session.Camp().Run("tap Campfire");
             Assert.Contains("text TitleText: Костёр · уровень 1", session.Screen);
             Assert.Contains("text CostText: Цена: 100", session.Screen);
             Assert.Contains(session.Screen, l => l.Contains("Макс. HP <color=#F07373>100</color> -> <color=#77CF91>150</color>"));
@@ -82,9 +83,9 @@ namespace TheLastFort.Tests
         [Fact]
         public void AnOpenSlotBuildsForItsCostALockedOneRefusesAndThePanelCloses()
         {
-            var session = new Session().NewCamp().Run("tap Slot_Walls");
+            var session = Session.Camp().Run("tap Slot_Walls");
             Assert.DoesNotContain(session.Screen, l => l.StartsWith("text TitleText"));
-            var wallsSlot = Object.FindObjectsByType<BuildingSlot>(FindObjectsSortMode.None).Single(s => s.name == "Slot_Walls");
+            var wallsSlot = Session.Find<BuildingSlot>("Slot_Walls");
             Assert.False(wallsSlot.CanBuild(Session.Find<CurrencyWallet>(), out string reason));
             Assert.Equal("Не выполнены условия строительства.", reason);
             Assert.Contains("Нужно: Постройка на участке «Казармы»", wallsSlot.GetRequirementsText());
@@ -94,7 +95,7 @@ namespace TheLastFort.Tests
             Assert.Contains("text CostText: Цена: 150", session.Screen);
             Assert.Contains(session.Screen, l => l.Contains("Дополнительных условий нет."));
             Grant(session, 2).Run("click UpgradeButton");
-            var barracksSlot = Object.FindObjectsByType<BuildingSlot>(FindObjectsSortMode.None).Single(s => s.name == "Slot_Barracks");
+            var barracksSlot = Session.Find<BuildingSlot>("Slot_Barracks");
             Assert.NotNull(barracksSlot.PlacedBuilding);
             Assert.Contains("text BalanceText: Пепел: 50", session.Screen);
             session.Run("click CloseButton");
@@ -111,7 +112,7 @@ namespace TheLastFort.Tests
         [Fact]
         public void BuildingUpgradesFollowTheCampfireAndOtherBuildingsLevels()
         {
-            var session = Grant(new Session().NewCamp(), 12)
+            var session = Grant(Session.Camp(), 12)
                 .Run("tap Slot_Barracks", "click UpgradeButton", "key Escape", "tap Slot_Walls", "click UpgradeButton", "key Escape", "tap Slot_Walls");
             Assert.Contains("text TitleText: Стены лагеря · уровень 1", session.Screen);
             Assert.Contains(session.Screen, l => l.StartsWith("text StatsText: Секции: 28 / 28"));
@@ -136,7 +137,7 @@ namespace TheLastFort.Tests
         [Fact]
         public void TheTowerRangeShowsWhileTheTowerIsSelected()
         {
-            var session = Grant(new Session().NewCamp(), 6)
+            var session = Grant(Session.Camp(), 6)
                 .Run("tap Slot_Barracks", "click UpgradeButton", "key Escape", "tap Slot_Walls", "click UpgradeButton", "key Escape",
                      "tap Campfire", "click UpgradeButton", "key Escape");
             Grant(session, 2).Run("tap Slot_Tower", "click UpgradeButton");

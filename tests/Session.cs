@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using TheLastFort.Player;
+using UnityEngine;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -35,8 +36,30 @@ namespace TheLastFort.Tests
         /// <summary>Starts at the menu and opens a new camp.</summary>
         public Session NewCamp() => Start().Run("wait 0.3", "click NewGameButton", "wait 0.5");
 
+        public const string Checkpoint = "last-fort-day-v1.json";
+
+        /// <summary>
+        /// A camp on day 1 whose opening story and tutorial are done, with no ash: a new camp is
+        /// started, its checkpoint marked so, and the camp continued from the menu.
+        /// </summary>
+        public static Session Camp(Action<RunSnapshot> change = null)
+        {
+            var first = new Session().NewCamp();
+            first.Host.Quit();
+            var data = JsonUtility.FromJson<RunSnapshot>(File.ReadAllText(first.SavePath(Checkpoint)));
+            data.story.beginningSeen = true;
+            data.tutorial.completed = data.tutorial.day2Completed = true;
+            data.ash = 0;
+            change?.Invoke(data);
+            File.WriteAllText(first.SavePath(Checkpoint), JsonUtility.ToJson(data));
+            return new Session(first.DataFolder).Start().Run("wait 0.3", "click ContinueButton", "wait 0.5");
+        }
+
         /// <summary>The one live component of a type in the loaded scenes.</summary>
-        public static T Find<T>() where T : UnityEngine.Object => UnityEngine.Object.FindObjectsByType<T>(UnityEngine.FindObjectsSortMode.None).Single();
+        public static T Find<T>() where T : UnityEngine.Object => UnityEngine.Object.FindObjectsByType<T>(FindObjectsSortMode.None).Single();
+
+        public static T Find<T>(string name) where T : Component =>
+            UnityEngine.Object.FindObjectsByType<T>(FindObjectsSortMode.None).Single(c => c.name == name);
 
         public Session Run(params string[] commands)
         {

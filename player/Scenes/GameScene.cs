@@ -96,7 +96,7 @@ namespace TheLastFort.Player.Scenes
             BuildingSlot barracksSlot = Slot("Slot_Barracks", new Vector3(15f, 0f, 0f), "Казармы", barracksDefinition, campfireUpgrades, locked, unlocked, false);
             BuildingSlot wallsSlot = Slot("Slot_Walls", new Vector3(0f, 0f, -13f), "Стены лагеря", wallsDefinition, campfireUpgrades, locked, unlocked, true,
                 Requirement(BuildingRequirement.RequirementType.BuildingOnSlot, requiredSlot: barracksSlot));
-            Slot("Slot_Tower", new Vector3(-15f, 0f, 0f), "Сторожевая башня", towerDefinition, campfireUpgrades, locked, unlocked, false,
+            Slot("Slot_Tower", new Vector3(-5f, 0f, 4f), "Сторожевая башня", towerDefinition, campfireUpgrades, locked, unlocked, false,
                 Requirement(BuildingRequirement.RequirementType.CampfireLevel, campfire: campfireUpgrades, level: 2),
                 Requirement(BuildingRequirement.RequirementType.BuildingOnSlot, requiredSlot: wallsSlot));
 

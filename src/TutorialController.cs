@@ -158,6 +158,8 @@ namespace TheLastFort
         }
         private int RequiredDay1Budget()
         {
+            // A squad recruited since the last frame is found first, so its cost is not asked again.
+            RefreshTrainingSquad();
             // The sum is kept in long so that many large costs cannot wrap before the range check.
             long required = configuration.extraStartingAsh;
             // Upgrade i leads from level i+1 to i+2. Going from level 1 to campfireLevel 3

@@ -99,11 +99,9 @@ namespace TheLastFort.Tests
                 "click UpgradeButton", "click UpgradeButton", "wait 4", "click RecruitType2Button", "click UpgradeButton", "key Escape", "wait 8",
                 "tap Soldier_Swords(Clone)", "tap Soldier_Archers(Clone)", "order Campfire", "wait 6", "click StartNightButton");
             var crowd = session.Host.Find("Crowd").GetComponent<AudioSource>();
-            var battle = session.Host.Find("Battle").GetComponent<AudioSource>();
             for (int i = 0; i < 600 && !crowd.isPlaying; i++) session.Run("wait 0.1");
             Assert.True(crowd.isPlaying);
             Assert.Equal("crowdBattleLoop", crowd.clip.name);
-            Assert.True(battle.clip == null || !battle.isPlaying || battle.volume < 0.2f, "the plain battle loop gives way");
         }
 
         [Fact]

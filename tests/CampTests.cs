@@ -60,14 +60,14 @@ namespace TheLastFort.Tests
             var session = Session.Camp().Run("tap Campfire");
             Assert.Contains("text TitleText: Костёр · уровень 1", session.Screen);
             Assert.Contains("text CostText: Цена: 100", session.Screen);
-            Assert.Contains(session.Screen, l => l.Contains("Макс. HP <color=#F07373>100</color> -> <color=#77CF91>150</color>"));
+            Assert.Contains(session.Screen, l => l.Contains("Макс. HP <color=#F07373>200</color> -> <color=#77CF91>250</color>"));
             Assert.Contains("text PanelStatusText: Недостаточно пепла.", session.Screen);
             Assert.Contains("button UpgradeButton [Улучшить] (недоступна)", session.Screen);
 
             var fire = Session.Find<Campfire>();
             Grant(session, 3).Run("click UpgradeButton");
             Assert.Contains("text TitleText: Костёр · уровень 2", session.Screen);
-            Assert.Equal(150f, fire.Health.MaxHealth);
+            Assert.Equal(250f, fire.Health.MaxHealth);
             Assert.Equal(7f, fire.LightRadius);
             Assert.Contains("text BalanceText: Пепел: 200", session.Screen);
             Assert.Equal("Model", Session.Find<CampfireVisual>().ModelInstance.name);

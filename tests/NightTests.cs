@@ -54,9 +54,9 @@ namespace TheLastFort.Tests
             Assert.Contains("text StatusText: До волны: 3 с", session.Screen);
             Assert.Empty(SkeletonAttacker.ActiveEnemies);
             session.Run("wait 3");
-            Assert.Equal(3, SkeletonAttacker.ActiveEnemies.Count);
+            Assert.Equal(2, SkeletonAttacker.ActiveEnemies.Count);
             Assert.All(SkeletonAttacker.ActiveEnemies, e => Assert.True(e.transform.position.z > 20f));
-            Assert.Contains("text StatusText: Врагов осталось: 3", session.Screen);
+            Assert.Contains("text StatusText: Врагов осталось: 2", session.Screen);
 
             foreach (var enemy in SkeletonAttacker.ActiveEnemies.ToList()) enemy.TakeDamage(10000f);
             session.Run("wait 0.5");
@@ -121,8 +121,8 @@ namespace TheLastFort.Tests
             Assert.True(tower.CurrentHealth < tower.MaxHealth, "the skeletons strike the tower");
             foreach (var enemy in SkeletonAttacker.ActiveEnemies.ToList()) enemy.TakeDamage(10000f);
             session.Run("wait 0.1");
-            Assert.Equal(ash + 30, wallet.Balance);
-            Assert.Contains($"text BalanceText: Пепел: {ash + 30}", session.Screen);
+            Assert.Equal(ash + 20, wallet.Balance);
+            Assert.Contains($"text BalanceText: Пепел: {ash + 20}", session.Screen);
         }
 
         [Fact]

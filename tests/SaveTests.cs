@@ -43,7 +43,7 @@ namespace TheLastFort.Tests
             Assert.Contains("text BalanceText: Пепел: 400", session.Screen);
             var fire = Session.Find<Campfire>();
             Assert.Equal(2, fire.GetComponent<CampfireUpgrades>().Level);
-            Assert.Equal(150f, fire.Health.MaxHealth);
+            Assert.Equal(250f, fire.Health.MaxHealth);
             Assert.True(Session.Find<BuildingSlot>("Slot_Walls").IsBuilt);
             Assert.Equal(28, Object.FindObjectsByType<WallSection>(FindObjectsSortMode.None).Length);
             Assert.Equal(3, Session.Find<SoldierSquad>().LivingCount);

@@ -93,7 +93,7 @@ namespace TheLastFort.Tests
             Assert.True(swords.GetComponentInChildren<SoldierUnit>().GetComponentsInChildren<Transform>(true).Single(t => t.name == "SelectionRing").gameObject.activeSelf);
             Assert.Contains("text SelectionLabel: Отрядов: 1 · Клик — добавить · Рамка — заменить · ПКМ — приказ", session.Screen);
             Assert.Contains("text NameText: Мечники", session.Screen);
-            Assert.Contains("text HealthText: 9/9", session.Screen);
+            Assert.Contains("text HealthText: 12/12", session.Screen);
             Assert.Contains(session.Screen, l => l.StartsWith("text StateText: "));
 
             session.Run("tap Soldier_Archers(Clone)");

@@ -54,7 +54,7 @@ namespace TheLastFort.Player.Scenes
             Add<GroundFollower>(Go("Woodpile"), ("groundLayers", (LayerMask)(1 << GroundLayer))).transform.position = new Vector3(2.5f, 1f, 2f);
 
             GameObject fire = Go("Campfire");
-            var fireHealth = fire.AddComponent<Health>();
+            var fireHealth = Add<Health>(fire, ("maxHealth", 200f));
             var campfire = Add<Campfire>(fire, ("health", fireHealth), ("defenseSettings", defense));
             GameObject visualGo = Go("Visual", fire.transform);
             GameObject model = Mesh("Model", visualGo.transform, Material("CampfireLogs", new Color(0.6f, 0.3f, 0.1f))).gameObject;

@@ -90,6 +90,7 @@ namespace TheLastFort.Tests
             Assert.True(Vector3.Distance(battle.transform.position, Vector3.zero) < 3f);
             for (int i = 0; i < 60 && DayNightCycle.Active.Phase != DayNightCycle.GamePhase.Defeated; i++) session.Run("wait 1");
             Assert.False(fireLoop.isPlaying);
+            Assert.Contains(session.Host.Heard, l => l.Contains(": death at (0.00, 0.00, 0.00)"));
         }
 
         [Fact]

@@ -69,6 +69,7 @@ namespace TheLastFort.Player.Scenes
             Transform lightArea = Mesh("LightArea", fire.transform, Material("LightArea", new Color(1f, 0.8f, 0.5f, 0.4f))).transform;
             Add<CampfirePresentation>(fire, ("campfire", campfire), ("flameVisual", flame), ("areaLight", areaLight), ("lightArea", lightArea));
             Add<CampfireDamageFlash>(fire, ("health", fireHealth), ("visual", visual));
+            Add<ActorAudio>(fire, ("health", fireHealth));
             HealthBar(fire.transform, defense, "health", fireHealth).transform.localPosition = new Vector3(0f, 2f, 0f);
 
             GameObject grid = Go("NavigationGrid");
@@ -153,7 +154,6 @@ namespace TheLastFort.Player.Scenes
             GameAudioLibrary library = Common.AudioLibrary();
             var fireSound = fire.AddComponent<AudioSource>();
             Add<SpatialAudioEmitter>(fire, ("source", fireSound), ("campfire", true));
-            Add<ActorAudio>(fire, ("health", fireHealth));
             GameObject director = Go("AudioDirector");
             var ambience = director.AddComponent<AudioSource>();
             var ui = director.AddComponent<AudioSource>();

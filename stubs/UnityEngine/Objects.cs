@@ -34,7 +34,6 @@ namespace UnityEngine
         public override int GetHashCode() => id;
         public override string ToString() => name;
 
-        public static T Instantiate<T>(T original) where T : Object => (T)Cloner.Clone(original, null, true, null);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Cloner.Clone(original, parent, false, null);
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object =>
             (T)Cloner.Clone(original, parent, worldPositionStays, null);
@@ -231,7 +230,7 @@ namespace UnityEngine
         }
     }
 
-    public class Transform : Component, IEnumerable
+    public class Transform : Component
     {
         private static int changes;
         [NonSerialized] internal Transform parentTransform;
@@ -249,8 +248,6 @@ namespace UnityEngine
         public Transform parent => parentTransform;
         public Transform root => parentTransform == null ? this : parentTransform.root;
         public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
-        public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
 
         internal void Changed()
         {
@@ -348,7 +345,6 @@ namespace UnityEngine
 
         public Vector3 forward => rotation * Vector3.forward;
         public Vector3 right => rotation * Vector3.right;
-        public Vector3 up => rotation * Vector3.up;
 
         public Vector3 TransformPoint(Vector3 p)
         {

@@ -136,7 +136,6 @@ namespace UnityEngine
 
     public sealed class MeshRenderer : Renderer { }
 
-    public class Texture : Object { }
     public sealed class Sprite : Object { }
 
     public enum FogMode { Linear = 1, Exponential, ExponentialSquared }

@@ -81,12 +81,12 @@ namespace UnityEngine.EventSystems
 
     public sealed class EventSystem : UIBehaviour
     {
-        public GameObject currentSelectedGameObject { get; private set; }
+        private GameObject selected;
 
         /// <summary>There is no layout to hit, so no graphic is ever under the pointer.</summary>
         public void RaycastAll(PointerEventData e, List<RaycastResult> results) => results.Clear();
 
-        public void SetSelectedGameObject(GameObject g) => currentSelectedGameObject = g;
+        public void SetSelectedGameObject(GameObject g) => selected = g;
     }
 }
 
@@ -133,7 +133,6 @@ namespace UnityEngine.UI
         private readonly List<Vector3> vertices = new List<Vector3>();
         private readonly List<int> indices = new List<int>();
         public int currentVertCount => vertices.Count;
-        public int currentIndexCount => indices.Count;
         public void AddVert(Vector3 p, Color32 c, Vector4 uv0) => vertices.Add(p);
         public void AddTriangle(int a, int b, int c) => indices.AddRange(new[] { a, b, c });
         public void Clear()
@@ -230,7 +229,6 @@ namespace UnityEngine.UI
     {
         [Serializable] public class SliderEvent : UnityEvent<float> { }
         public float minValue, maxValue = 1f;
-        public bool wholeNumbers;
         [SerializeField] private float m_Value;
         public SliderEvent onValueChanged { get; private set; } = new SliderEvent();
 
@@ -246,11 +244,7 @@ namespace UnityEngine.UI
             }
         }
 
-        private float Clamp(float v)
-        {
-            v = Mathf.Clamp(v, minValue, maxValue);
-            return wholeNumbers ? Mathf.RoundToInt(v) : v;
-        }
+        private float Clamp(float v) => Mathf.Clamp(v, minValue, maxValue);
 
         public void SetValueWithoutNotify(float v) => m_Value = Clamp(v);
     }

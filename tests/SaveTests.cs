@@ -75,10 +75,13 @@ namespace TheLastFort.Tests
         public void OnlyTheOldResumeFileIsReportedInTheMenuAndLeftAlone()
         {
             var session = new Session();
-            File.WriteAllText(session.SavePath("last-fort-run-v1.json"), "{\"version\":1,\"scenePath\":\"Assets/Scenes/SampleScene.unity\"}");
+            const string legacy = "{\"version\":1,\"scenePath\":\"Assets/Scenes/SampleScene.unity\"}";
+            File.WriteAllText(session.SavePath("last-fort-run-v1.json"), legacy);
             session.Start().Run("wait 0.5");
             Assert.Contains("text StatusText: Не найдено сохранение начала дня. Старые данные сохранены.", session.Screen);
             Assert.DoesNotContain(session.Screen, l => l.Contains("ContinueButton"));
+            session.Run("click SettingsButton", "click ApplyButton", "quit");
+            Assert.Equal(legacy, File.ReadAllText(session.SavePath("last-fort-run-v1.json")));
         }
 
         [Fact]

@@ -110,7 +110,8 @@ namespace TheLastFort
                 blockedControls[i].enabled = false;
             }
 
-            // ownsPause tells OnDisable that it must put back the time scale saved here.
+            // ownsPause tells OnDisable that it must put back the time scale saved here, unless a
+            // scene reset is under way and has already set the time scale for the new scene.
             previousTimeScale = Time.timeScale;
             ownsPause = true;
             Time.timeScale = 0f;
@@ -206,7 +207,7 @@ namespace TheLastFort
                 restartButton.onClick.RemoveListener(Restart);
             }
 
-            if (ownsPause)
+            if (ownsPause && !RunSaveController.IsReloading)
             {
                 Time.timeScale = previousTimeScale;
                 ownsPause = false;

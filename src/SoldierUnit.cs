@@ -330,7 +330,8 @@ namespace TheLastFort
         {
             Vector3 aim = point - transform.position; aim.y = 0f;
             float distanceLeft = aim.magnitude;
-            if (distanceLeft <= stopDistance)
+            // The tolerance absorbs the float error of the last step, which stops exactly at stopDistance.
+            if (distanceLeft <= stopDistance + 0.001f)
             {
                 navigationBlocked = false;
                 return false;

@@ -46,8 +46,10 @@ namespace TheLastFort.Tests
         [Fact]
         public void CancelAndEscapePutBackTheValuesFromBeforeOpening()
         {
-            var session = new Session().Start().Run("click SettingsButton", "set MusicSlider 0.1", "click CancelButton");
+            var session = new Session().Start().Run("click SettingsButton", "set MusicSlider 0.1",
+                "set ResolutionDropdown 1920 x 1080", "click CancelButton");
             Assert.DoesNotContain(session.Screen, l => l.StartsWith("slider"));
+            Assert.Equal(1280, UnityEngine.Screen.width);
             session.Run("click SettingsButton");
             Assert.Contains("slider MusicSlider = 0.35", session.Screen);
 

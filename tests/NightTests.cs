@@ -151,9 +151,8 @@ namespace TheLastFort.Tests
             Assert.Equal(0f, Time.timeScale);
             Assert.False(session.Host.Find("Controls").GetComponent<CampfireSelection>().enabled);
             Assert.False(session.Host.Find("Controls").GetComponent<SquadCommander>().enabled);
-            var speed = session.Host.Find("SpeedControl").GetComponent<GameSpeedControl>();
-            Assert.False(speed.enabled);
-            session.Run("click Speed2Button");
+            Assert.DoesNotContain(session.Screen, l => l.Contains("Speed2Button"));
+            session.Run("key Digit2");
             Assert.Equal(0f, Time.timeScale);
 
             session.Run("click RestartButton", "wait 0.5");

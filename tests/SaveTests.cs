@@ -186,7 +186,7 @@ namespace TheLastFort.Tests
         [Fact]
         public void AfterADefeatNewCampAsksAndStartsAFreshCamp()
         {
-            var session = Session.Camp(d => d.ash = 700).Run("click StartNightButton");
+            var session = Session.Camp(d => d.ash = 700).Run("click StartNightButton", "click Speed3Button");
             for (int i = 0; i < 60 && DayNightCycle.Active.Phase != DayNightCycle.GamePhase.Defeated; i++) session.Run("wait 1");
             session.Run("click NewCampButton");
             Assert.Contains(session.Screen, l => l.StartsWith("text PauseConfirmText: Сбросить прогресс лагеря?"));
@@ -200,6 +200,8 @@ namespace TheLastFort.Tests
             Assert.Contains("text ChapterText: Глава 1. Огонь на перевале", session.Screen);
             Assert.Equal(DayNightCycle.GamePhase.Day, DayNightCycle.Active.Phase);
             Assert.False(Read(session).tutorial.completed);
+            session.Run("click SkipButton", "wait 0.2");
+            Assert.Contains("text SpeedText: ×1", session.Screen);
         }
 
         [Fact]

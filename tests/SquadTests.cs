@@ -114,7 +114,7 @@ namespace TheLastFort.Tests
         {
             var session = WithBarracks(300).Run("click UpgradeButton", "key Escape", "wait 8", "tap Soldier_Swords(Clone)");
             var swords = Squad("Мечники");
-            var target = new Vector3(-12f, 0f, 5.4f);
+            var target = new Vector3(-16f, 0f, 5f);
             Vector3 screen = Camera.main.WorldToScreenPoint(target);
             session.Run($"order {screen.x:0} {screen.y:0}");
             float closest = float.MaxValue;
@@ -128,6 +128,7 @@ namespace TheLastFort.Tests
             Assert.True(Planar(swords.Anchor, target) < 1.5f, "the squad reached the point");
             Assert.True(closest > 0.6f, "no soldier walked through the campfire");
             Assert.True(swords.IsSelected, string.Join("\n", session.Screen));
+            Assert.Contains("text StateText: Ожидание", session.Screen);
 
             Vector3 rock = Camera.main.WorldToScreenPoint(session.Host.Find("Boulder").transform.position);
             session.Run($"order {rock.x:0} {rock.y:0}");

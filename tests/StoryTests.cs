@@ -42,7 +42,7 @@ namespace TheLastFort.Tests
             var session = Session.Camp(d => d.cycle.day = 3);
             Assert.Contains("text ChapterText: Глава 2. Долгие ночи", session.Screen);
             session.Run("click NextButton");
-            Assert.Contains("text LineText: До обоза осталось 3 дней. Укрепляй стены.", session.Screen);
+            Assert.Contains("text LineText: Дней до обоза: 3. Укрепляй стены.", session.Screen);
         }
 
         [Fact]

@@ -133,7 +133,7 @@ namespace TheLastFort.Player.Scenes
             GameObject savesGo = Go("Saves", canvas);
             var saves = Add<RunSaveController>(savesGo, ("dayNightHud", hud), ("wallet", wallet), ("commander", commander));
             GamePauseMenu pause = PauseMenu(canvas, settings, saves, panel, settingsPanel);
-            var speed = SpeedControl(canvas, panel);
+            SpeedControl(canvas, panel);
 
             GameObject defeat = Go("Defeat", canvas);
             CanvasGroup defeatWindow = Window("DefeatWindow", defeat.transform);
@@ -141,7 +141,7 @@ namespace TheLastFort.Player.Scenes
             Add<DefeatPanel>(defeat, ("campfire", campfire), ("window", defeatWindow),
                 ("restartButton", Button("RestartButton", defeatWindow.transform, "Начать день заново")),
                 ("descriptionText", Text("DefeatDescription", defeatWindow.transform)), ("upgradePanel", panel),
-                ("eventSystem", eventSystem), ("blockedControls", new Behaviour[] { controls.GetComponent<CampfireSelection>(), commander, speed }));
+                ("eventSystem", eventSystem), ("blockedControls", new Behaviour[] { controls.GetComponent<CampfireSelection>(), commander }));
             Button("NewCampButton", defeatWindow.transform, "Новый лагерь").onClick.AddListener(pause.ConfirmNewCamp);
 
             GameStory story = Story(canvas, hud, panel, pause);

@@ -129,6 +129,9 @@ namespace TheLastFort.Player
                 case "show":
                     Show();
                     break;
+                case "look":
+                    Look(Find(args[0]));
+                    break;
                 case "quit":
                     Quit();
                     break;
@@ -278,8 +281,14 @@ namespace TheLastFort.Player
             Camera camera = Camera.main;
             if (camera != null)
                 lines.Add("camera " + camera.transform.position + " rotation " + camera.transform.rotation.eulerAngles);
+            lines.Add("listener volume " + Decimal(AudioListener.volume) + (AudioListener.pause ? " paused" : ""));
+            foreach (AudioSource source in UnityEngine.Object.FindObjectsByType<AudioSource>(FindObjectsSortMode.None))
+                if (source.isPlaying)
+                    lines.Add("sound " + source.gameObject.name + ": " + source.clip.name + " volume " + Decimal(source.volume) + (source.loop ? " (loop)" : ""));
             return lines;
         }
+
+        private static string Decimal(float value) => value.ToString("0.00", CultureInfo.InvariantCulture);
 
         private static string Describe(Selectable control)
         {
@@ -306,5 +315,48 @@ namespace TheLastFort.Player
         {
             foreach (string line in Screen()) output.WriteLine(line);
         }
+
+        /// <summary>
+        /// The world as the renderer would draw it: the object and each active object under it, a line
+        /// each, with its pose, material, colour override and UI image. UI objects give their anchored position.
+        /// </summary>
+        private void Look(GameObject target)
+        {
+            if (!target.activeInHierarchy)
+            {
+                output.WriteLine(target.name + " hidden");
+                return;
+            }
+
+            int colour = Shader.PropertyToID("_Color");
+            foreach (GameObject go in Engine.SceneObjects())
+            {
+                int depth = 0;
+                Transform t = go.transform;
+                for (; t != null && t != target.transform; t = t.parent) depth++;
+                if (t == null || !go.activeInHierarchy) continue;
+
+                Vector3 at = go.transform is RectTransform rect ? (Vector3)rect.anchoredPosition : go.transform.position;
+                string line = new string(' ', 2 * depth) + go.name + " at " + at + " scale " + go.transform.lossyScale;
+                if (go.GetComponent<Renderer>() is Renderer renderer)
+                {
+                    line += " material " + renderer.sharedMaterial?.name;
+                    var block = new MaterialPropertyBlock();
+                    for (int i = -1; i < renderer.sharedMaterials.Length; i++)
+                    {
+                        renderer.GetPropertyBlock(block, i);
+                        if (!block.HasColor(colour)) continue;
+                        line += " colour " + Rgba(block.GetColor(colour));
+                        break;
+                    }
+                }
+
+                if (go.GetComponent<Graphic>() is Graphic image && !(image is TMP_Text))
+                    line += image.enabled ? " image " + Rgba(image.color) : " image off";
+                output.WriteLine(line);
+            }
+        }
+
+        private static string Rgba(Color c) => "(" + Decimal(c.r) + ", " + Decimal(c.g) + ", " + Decimal(c.b) + ", " + Decimal(c.a) + ")";
     }
 }

@@ -97,12 +97,6 @@ namespace TheLastFort
         {
             // Independent copy, so later Apply calls cannot change what Cancel restores.
             original = GameSettings.Copy(settings.Current);
-            // With no stored size, the current screen size is kept, so Cancel can put it back.
-            if (original.width <= 0 || original.height <= 0)
-            {
-                original.width = Screen.width;
-                original.height = Screen.height;
-            }
             // While filling is set, Preview ignores any change events raised as the controls below
             // are filled.
             filling = true;
@@ -136,6 +130,9 @@ namespace TheLastFort
             Vector2Int current = new(
                 original.width > 0 ? original.width : Screen.width,
                 original.height > 0 ? original.height : Screen.height);
+            // Cancel restores this size, so with no stored size the current screen size comes back.
+            original.width = current.x;
+            original.height = current.y;
             if (!resolutions.Contains(current))
             {
                 resolutions.Add(current);

@@ -299,7 +299,7 @@ namespace TheLastFort.Player
                 case Button _:
                     return "button " + name + " [" + control.GetComponentInChildren<TMP_Text>()?.text + "]" + state;
                 case Slider slider:
-                    return "slider " + name + " = " + slider.value.ToString("0.00", CultureInfo.InvariantCulture) + state;
+                    return "slider " + name + " = " + Decimal(slider.value) + state;
                 case Toggle toggle:
                     return "toggle " + name + " = " + (toggle.isOn ? "on" : "off") + state;
                 case TMP_Dropdown dropdown:
@@ -329,13 +329,11 @@ namespace TheLastFort.Player
             }
 
             int colour = Shader.PropertyToID("_Color");
-            foreach (GameObject go in Engine.SceneObjects())
+            foreach (Transform t in target.GetComponentsInChildren<Transform>(false))
             {
                 int depth = 0;
-                Transform t = go.transform;
-                for (; t != null && t != target.transform; t = t.parent) depth++;
-                if (t == null || !go.activeInHierarchy) continue;
-
+                for (Transform up = t; up != target.transform; up = up.parent) depth++;
+                GameObject go = t.gameObject;
                 Vector3 at = go.transform is RectTransform rect ? (Vector3)rect.anchoredPosition : go.transform.position;
                 string line = new string(' ', 2 * depth) + go.name + " at " + at + " scale " + go.transform.lossyScale;
                 if (go.GetComponent<Renderer>() is Renderer renderer)

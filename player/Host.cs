@@ -350,7 +350,12 @@ namespace TheLastFort.Player
                 }
 
                 if (go.GetComponent<Graphic>() is Graphic image && !(image is TMP_Text))
-                    line += image.enabled ? " image " + Rgba(image.color) : " image off";
+                {
+                    // The graphic is drawn faded by its CanvasRenderer's alpha.
+                    Color drawn = image.color;
+                    if (go.GetComponent<CanvasRenderer>() is CanvasRenderer cell) drawn.a *= cell.alphaValue;
+                    line += image.enabled ? " image " + Rgba(drawn) : " image off";
+                }
                 output.WriteLine(line);
             }
         }

@@ -582,8 +582,8 @@ namespace TheLastFort
                 {
                     RecruitmentDefinition option = barracks.GetRecruitment(i);
                     // A type button is clickable only when a definition exists at that index and
-                    // the barracks level reaches the type's barracksLevel.
-                    recruitTypeButtons[i].interactable = option != null && barracks.Level >= option.barracksLevel;
+                    // the barracks level reaches the type's barracksLevel. Empty entries are skipped.
+                    if (recruitTypeButtons[i] != null) recruitTypeButtons[i].interactable = option != null && barracks.Level >= option.barracksLevel;
                     if (recruitTypeLabels != null && i < recruitTypeLabels.Length && recruitTypeLabels[i] != null)
                     {
                         recruitTypeLabels[i].text = option != null ? option.displayName : "—";

@@ -51,8 +51,9 @@ namespace TheLastFort
         }
 
         /// <summary>
-        /// Restores the model of the last bought upgrade and the count. It leaves health and light
-        /// radius as they are. If that upgrade has no model prefab, the current model is kept.
+        /// Restores the model of the last bought upgrade that has a model prefab, as live play shows
+        /// it, and the count. It leaves health and light radius as they are. If no bought upgrade
+        /// has a model prefab, the current model is kept.
         /// </summary>
         public void RestoreSavedCount(int count)
         {
@@ -64,10 +65,17 @@ namespace TheLastFort
             if (count > 0)
             {
                 CampfireUpgradeConfig.Upgrade savedUpgrade = configuration.GetUpgrade(count - 1);
+                // An upgrade without a model prefab kept the model before it in live play.
+                CampfireUpgradeConfig.Upgrade modelUpgrade = savedUpgrade;
+                for (int index = count - 2; index >= 0 && modelUpgrade != null && modelUpgrade.ModelPrefab == null; index--)
+                {
+                    modelUpgrade = configuration.GetUpgrade(index);
+                }
+
                 // && binds tighter than ||. A missing upgrade always fails, while a prefab fails
                 // only when there is no visual or SetModel refuses it.
-                if (savedUpgrade == null || savedUpgrade.ModelPrefab != null &&
-                    (visual == null || !visual.SetModel(savedUpgrade.ModelPrefab)))
+                if (savedUpgrade == null || modelUpgrade == null || modelUpgrade.ModelPrefab != null &&
+                    (visual == null || !visual.SetModel(modelUpgrade.ModelPrefab)))
                 {
                     throw new InvalidOperationException("Не удалось восстановить модель уровня костра.");
                 }

@@ -171,9 +171,10 @@ namespace TheLastFort
             restarting = true;
             restartButton.interactable = false;
             ownsPause = false;
-            // Time.timeScale survives scene loads, so it is reset before loading. Otherwise the
-            // new scene would start paused.
+            // Time.timeScale and the audio pause survive scene loads, so they are reset before
+            // loading. Otherwise the new scene would start paused.
             Time.timeScale = 1f;
+            AudioListener.pause = false;
             try
             {
                 SceneManager.LoadScene(scene.path, LoadSceneMode.Single);
@@ -184,6 +185,7 @@ namespace TheLastFort
                 restartButton.interactable = true;
                 ownsPause = true;
                 Time.timeScale = 0f;
+                AudioListener.pause = true;
                 Debug.LogException(exception, this);
             }
         }

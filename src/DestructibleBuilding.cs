@@ -59,6 +59,9 @@ namespace TheLastFort
             {
                 health.Changed -= OnChanged;
             }
+
+            // A disabled building counts as destroyed, so its collider and shooter go with it.
+            Refresh();
         }
 
         private void OnChanged(float current, float maximum)

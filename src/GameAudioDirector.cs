@@ -192,11 +192,13 @@ namespace TheLastFort
             AudioClip clip = cue.clips[Random.Range(0, cue.clips.Length)];
             if (clip == null) return;
 
-            // Clicks skip the distance, voice limit and pause checks and play 2D on uiSource.
+            // Clicks skip the distance, voice limit and pause checks and play 2D on uiSource; the
+            // interval still applies.
             if (sound == GameSound.UiClick)
             {
                 uiSource.ignoreListenerPause = true;
                 uiSource.PlayOneShot(clip, cue.volume * settings.Current.ui);
+                nextCueAt[sound] = Time.unscaledTime + cue.minimumInterval;
                 return;
             }
 

@@ -123,14 +123,15 @@ namespace TheLastFort
             try
             {
                 // Progress is deleted before loading. If either step throws, the window closes and
-                // the error is shown in the status text.
+                // the error is shown in the status text, or logged when there is none.
                 RunSaveFiles.DeleteProgress();
                 SceneManager.LoadScene(gameScenePath);
             }
             catch (System.Exception exception)
             {
                 ConfirmVisible(false);
-                statusText.text = "Не удалось начать игру: " + exception.Message;
+                if (statusText != null) statusText.text = "Не удалось начать игру: " + exception.Message;
+                else Debug.LogException(exception, this);
             }
         }
 

@@ -125,7 +125,7 @@ namespace TheLastFort
         private bool Validate(RunSnapshot data, out string reason) {
             reason = "Сохранение повреждено или относится к другой версии сцены.";
             if (data == null || data.version < 1 || data.version > 2 || data.scenePath != gameObject.scene.path || data.ash < 0 || !Positive(data.campfireMaximum)
-                || !Positive(data.campfireHealth) || data.campfireHealth > data.campfireMaximum || !Positive(data.campfireRadius) || !Cycle.CanRestoreState(data.cycle)
+                || !Positive(data.campfireHealth) || data.campfireHealth > data.campfireMaximum || (data.version >= 2 && !Positive(data.campfireRadius)) || !Cycle.CanRestoreState(data.cycle)
                 || data.cycle.phase != (int)DayNightCycle.GamePhase.Day || (data.completed && (Cycle.VictoryAfterNight <= 0 || data.cycle.day < Cycle.VictoryAfterNight))
                 || data.buildings == null || data.squads == null || data.enemies == null || !Finite(data.cameraPosition) || !Finite(data.cameraRotation)
                 || (data.hasCameraFocus && !Finite(data.cameraFocus))) return false;
@@ -284,7 +284,7 @@ namespace TheLastFort
     [Serializable] public sealed class SquadMemberSnapshot { public bool alive; public float maximum, current; public Vector3 position; public Quaternion rotation; }
     [Serializable] public sealed class EnemySnapshot {
         public EnemyKind kind; public bool siege;
-        public bool hasBehavior, profileBehaviorFactors; public float movementFactor, intervalFactor, attackPause; public Vector3 attackPosition;
+        public bool hasBehavior, profileBehaviorFactors; public float movementFactor, intervalFactor, attackPause; public Vector3 attackPosition; public bool hasAttackPosition;
         public bool hasSiegePlan; public int siegeStage; public Vector3 siegeWallPosition; public bool siegeHasTower; public Vector3 siegeTowerPosition;
         public Vector3 position; public Quaternion rotation; public float maximum, current; }
     public static class SceneSaveKey {

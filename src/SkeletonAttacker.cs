@@ -147,6 +147,7 @@ namespace TheLastFort
                 intervalFactor = intervalFactor,
                 attackPause = pause,
                 attackPosition = attackPosition,
+                hasAttackPosition = hasAttackPosition,
                 hasSiegePlan = hasSiegePlan,
                 siegeStage = (int)siegeStage,
                 siegeWallPosition = siegeWallPosition,
@@ -166,7 +167,7 @@ namespace TheLastFort
             intervalFactor = data.profileBehaviorFactors ? data.intervalFactor : data.intervalFactor / archetype.LegacyIntervalMultiplier;
             attackPause = data.attackPause;
             attackPosition = data.attackPosition;
-            hasAttackPosition = true;
+            hasAttackPosition = data.hasAttackPosition;
             if (IsSiege && data.hasSiegePlan)
             {
                 hasSiegePlan = true;

@@ -98,7 +98,7 @@ namespace TheLastFort
         {
             if (unit == null || members.Contains(unit)) return;
             roster.Add(new MemberSlot { Unit = unit, MaximumHealth = unit.Health != null ? unit.Health.MaxHealth : 0f });
-            AttachMember(unit);
+            AttachMember(unit); marchOrder.Add(unit);
             formationDirty = true;
             HealthChanged?.Invoke();
         }

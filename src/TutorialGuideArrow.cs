@@ -58,7 +58,9 @@ public sealed class TutorialGuideArrow : MaskableGraphic {
         if (!isActiveAndEnabled || canvasRect == null) return;
         if (trackingUi) {
             if (uiTarget == null || !uiTarget.gameObject.activeInHierarchy) { Hide(); return; }
-            // A null camera assumes a Screen Space Overlay canvas.
+            // A null camera assumes a Screen Space Overlay canvas. The alpha a world point behind
+            // the camera took away is given back.
+            canvasRenderer.SetAlpha(1f);
             PlaceAtScreen(RectTransformUtility.WorldToScreenPoint(null, uiTarget.TransformPoint(uiTarget.rect.center)));
         } else if (trackingWorld && worldCamera != null) {
             Vector3 screen = worldCamera.WorldToScreenPoint(worldPoint);

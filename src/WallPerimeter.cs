@@ -121,7 +121,7 @@ namespace TheLastFort
             var values = new float[sections.Length];
             for (var index = 0; index < sections.Length; index++)
             {
-                values[index] = sections[index].Health.CurrentHealth;
+                values[index] = sections[index] != null ? sections[index].Health.CurrentHealth : 0f;
             }
             return values;
         }
@@ -148,13 +148,13 @@ namespace TheLastFort
 
         /// <summary>
         /// Expects values already accepted by CanRestore. Each section keeps its current maximum
-        /// and takes only the saved current health.
+        /// and takes only the saved current health; a restored death collapses no neighbour.
         /// </summary>
         public void RestoreHealth(float[] values)
         {
             for (var index = 0; index < sections.Length; index++)
             {
-                sections[index].Health.RestoreSavedState(sections[index].Health.MaxHealth, values[index]);
+                if (sections[index] != null) sections[index].RestoreHealth(values[index]);
             }
             if (SquadNavigationGrid.Active != null)
             {

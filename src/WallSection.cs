@@ -90,7 +90,7 @@ namespace TheLastFort
         /// <summary>
         /// Collapsing a neighbour raises its own Changed event. Without this guard, each collapsed
         /// neighbour would collapse the next one, and the whole wall would fall in a chain. With
-        /// it, one death takes down at most one section on each side.
+        /// it, one death takes down at most one section on each side. RestoreHealth sets it too.
         /// </summary>
         private static bool clearingBreachGap;
 
@@ -129,6 +129,17 @@ namespace TheLastFort
                 left?.CollapseForBreach();
                 right?.CollapseForBreach();
             }
+            finally { clearingBreachGap = false; }
+        }
+
+        /// <summary>
+        /// Loads saved current health. A section that was already down in the save is no fresh
+        /// death, so it collapses none of its neighbours.
+        /// </summary>
+        public void RestoreHealth(float current)
+        {
+            clearingBreachGap = true;
+            try { health.RestoreSavedState(health.MaxHealth, current); }
             finally { clearingBreachGap = false; }
         }
 

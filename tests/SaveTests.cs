@@ -46,6 +46,11 @@ namespace TheLastFort.Tests
             Assert.Equal(250f, fire.Health.MaxHealth);
             Assert.True(Session.Find<BuildingSlot>("Slot_Walls").IsBuilt);
             Assert.Equal(28, Object.FindObjectsByType<WallSection>(FindObjectsSortMode.None).Length);
+            var perimeter = Session.Find<WallPerimeter>();
+            float[] walls = perimeter.CaptureHealth();
+            walls[1] = 0f;
+            perimeter.RestoreHealth(walls);
+            Assert.Equal(27, perimeter.LivingSections);
             Assert.Equal(3, Session.Find<SoldierSquad>().LivingCount);
             Assert.True(Vector3.Distance(camera, Camera.main.transform.position) < 0.5f, "the camera is where it was");
         }
@@ -224,7 +229,7 @@ namespace TheLastFort.Tests
             saved.ash = 400;
             saved.version = 1;
             saved.campfireUpgrades = 1;
-            saved.campfireRadius = 99f;
+            saved.campfireRadius = 0f; // a version 1 file holds no radius
             saved.buildings.Clear();
             File.WriteAllText(next.SavePath(Checkpoint), JsonUtility.ToJson(saved));
             next = Continue(next);

@@ -75,8 +75,9 @@ namespace TheLastFort.Tests
             Assert.Equal("text Task6: [x] Наймите отряд", Task(session, 6));
             Assert.Contains("text TutorialHint: Нажмите на воина отряда.", session.Screen);
             Assert.Contains("text BalanceText: Пепел: 0", session.Screen);
-            session.Run("tap Soldier_Swords(Clone)", "order 640 300", "wait 3");
+            session.Run("tap Soldier_Swords(Clone)", "key W 4", "order 640 400", "wait 3");
             Assert.Equal("text Task8: [x] Отдайте приказ", Task(session, 8));
+            Assert.Equal(1f, Arrow.GetComponent<CanvasRenderer>().alphaValue);
             Assert.Contains("text TutorialHint: Нажмите «Начать ночь».", session.Screen);
             session.Run("click StartNightButton");
             Assert.Equal(DayNightCycle.GamePhase.Night, DayNightCycle.Active.Phase);

@@ -72,9 +72,10 @@ namespace TheLastFort
                     modelUpgrade = configuration.GetUpgrade(index);
                 }
 
-                // && binds tighter than ||. A missing upgrade always fails, while a prefab fails
-                // only when there is no visual or SetModel refuses it.
-                if (savedUpgrade == null || modelUpgrade == null || modelUpgrade.ModelPrefab != null &&
+                // && binds tighter than ||. A missing upgrade always fails (a missing saved one
+                // leaves modelUpgrade null), while a prefab fails only when there is no visual or
+                // SetModel refuses it.
+                if (modelUpgrade == null || modelUpgrade.ModelPrefab != null &&
                     (visual == null || !visual.SetModel(modelUpgrade.ModelPrefab)))
                 {
                     throw new InvalidOperationException("Не удалось восстановить модель уровня костра.");

@@ -233,7 +233,7 @@ namespace TheLastFort
         public bool ResetProgress() {
             try { RunSaveFiles.DeleteProgress(); IsReloading = true; AudioListener.pause = false; Time.timeScale = 1f; SceneManager.LoadScene(gameObject.scene.path); return true; }
             catch (Exception error) { IsReloading = false; return Fail("Не удалось сбросить прогресс: " + error.Message); } }
-        public void ReturnToMenu() { IsReloading = true; AudioListener.pause = false; Time.timeScale = 1f; SceneManager.LoadScene("Assets/Scenes/MainMenu.unity"); }
+        public void ReturnToMenu() { IsReloading = true; AudioListener.pause = false; Time.timeScale = 1f; SceneManager.LoadScene(MainMenuController.MenuScenePath); }
         public void ReportBrowserSaveError(string reason) { Fail("Браузер не сохранил данные: " + reason); }
         private bool Fail(string reason) { Status = reason; HasError = true; Debug.LogWarning(reason, this); return false; }
         private static bool Finite(float value) { return !float.IsNaN(value) && !float.IsInfinity(value); }

@@ -7,7 +7,7 @@ namespace TheLastFort.Tests
 {
     public sealed class MainMenuTests
     {
-        private const string Checkpoint = "last-fort-day-v1.json";
+        private const string Checkpoint = Session.Checkpoint;
 
         private static void WriteSave(Session session, string name) =>
             File.WriteAllText(session.SavePath(name), "{\"version\":2,\"scenePath\":\"Assets/Scenes/SampleScene.unity\"}");

@@ -7,7 +7,7 @@ namespace TheLastFort.Player.Scenes
     /// <summary>Assets/Scenes/MainMenu.unity, built in code.</summary>
     public static class MainMenuScene
     {
-        public const string Path = "Assets/Scenes/MainMenu.unity";
+        public const string Path = MainMenuController.MenuScenePath;
 
         public static void Build()
         {

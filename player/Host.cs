@@ -328,7 +328,7 @@ namespace TheLastFort.Player
                 return;
             }
 
-            int colour = Shader.PropertyToID("_Color");
+            int colourId = Shader.PropertyToID("_Color");
             foreach (Transform t in target.GetComponentsInChildren<Transform>(false))
             {
                 int depth = 0;
@@ -343,8 +343,8 @@ namespace TheLastFort.Player
                     for (int i = -1; i < renderer.sharedMaterials.Length; i++)
                     {
                         renderer.GetPropertyBlock(block, i);
-                        if (!block.HasColor(colour)) continue;
-                        line += " colour " + Rgba(block.GetColor(colour));
+                        if (!block.HasColor(colourId)) continue;
+                        line += " colour " + Rgba(block.GetColor(colourId));
                         break;
                     }
                 }
@@ -353,7 +353,7 @@ namespace TheLastFort.Player
                 {
                     // The graphic is drawn faded by its CanvasRenderer's alpha.
                     Color drawn = image.color;
-                    if (go.GetComponent<CanvasRenderer>() is CanvasRenderer cell) drawn.a *= cell.alphaValue;
+                    if (go.GetComponent<CanvasRenderer>() is CanvasRenderer canvasRenderer) drawn.a *= canvasRenderer.alphaValue;
                     line += image.enabled ? " image " + Rgba(drawn) : " image off";
                 }
                 output.WriteLine(line);

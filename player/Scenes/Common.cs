@@ -50,9 +50,9 @@ namespace TheLastFort.Player.Scenes
             Text("SettingsTitle", w, "Настройки");
             string[] names = { "Master", "Music", "Effects", "Ambience", "Ui" };
             string[] labels = { "Общая громкость", "Музыка", "Эффекты", "Окружение", "Интерфейс" };
-            var sliders = new Slider[5];
-            var values = new TMP_Text[5];
-            for (int i = 0; i < 5; i++)
+            var sliders = new Slider[names.Length];
+            var values = new TMP_Text[names.Length];
+            for (int i = 0; i < names.Length; i++)
             {
                 Text(names[i] + "Label", w, labels[i]);
                 sliders[i] = Slider(names[i] + "Slider", w);

@@ -76,7 +76,7 @@ namespace TheLastFort.Player.Scenes
         }
 
         /// <summary>A segmented bar on a world-space canvas (no raycaster), fed by one health source.</summary>
-        public static SegmentedHealthBar HealthBar(Transform parent, CampfireDefenseSettings steps, string sourceField, Object source, int segmentCount = 10)
+        public static SegmentedHealthBar HealthBar(Transform parent, CampfireDefenseSettings defense, string sourceField, Object source, int segmentCount = 10)
         {
             GameObject go = Go("HealthBar", parent);
             RectTransform bar = Ui("Bar", go.transform, 1.2f, 0.12f);
@@ -89,7 +89,7 @@ namespace TheLastFort.Player.Scenes
                 segments[i].raycastTarget = false;
             }
 
-            return Add<SegmentedHealthBar>(go, (sourceField, source), ("stepSettings", steps), ("barCanvas", canvas), ("segments", segments));
+            return Add<SegmentedHealthBar>(go, (sourceField, source), ("stepSettings", defense), ("barCanvas", canvas), ("segments", segments));
         }
 
         public static ArrowProjectile Arrow()
@@ -108,7 +108,7 @@ namespace TheLastFort.Player.Scenes
         }
 
         /// <summary>The wall ring around the fire: sections on a circle, with a gate on each side.</summary>
-        public static GameObject Walls(BuildingLevelConfiguration levels, CampfireDefenseSettings steps)
+        public static GameObject Walls(BuildingLevelConfiguration levels, CampfireDefenseSettings defense)
         {
             GameObject root = Prefab("Walls");
             Material wood = Material("Palisade", new Color(0.45f, 0.32f, 0.2f));
@@ -133,11 +133,11 @@ namespace TheLastFort.Player.Scenes
 
             var perimeter = Add<WallPerimeter>(root, ("sections", sections.ToArray()));
             Add<BuildingUpgrades>(root, ("configuration", levels), ("perimeter", perimeter));
-            HealthBar(root.transform, steps, "perimeter", perimeter).transform.localPosition = new Vector3(0f, 3.5f, -WallRadius);
+            HealthBar(root.transform, defense, "perimeter", perimeter).transform.localPosition = new Vector3(0f, 3.5f, -WallRadius);
             return root;
         }
 
-        public static GameObject Barracks(BuildingLevelConfiguration levels, CampfireDefenseSettings steps, RecruitmentDefinition[] recruitments)
+        public static GameObject Barracks(BuildingLevelConfiguration levels, CampfireDefenseSettings defense, RecruitmentDefinition[] recruitments)
         {
             GameObject root = Prefab("Barracks");
             var health = root.AddComponent<Health>();
@@ -149,13 +149,13 @@ namespace TheLastFort.Player.Scenes
             Transform rally = Go("Rally", root.transform).transform;
             rally.localPosition = new Vector3(0f, 0f, -7f);
             Transform anchor = Go("HealthBarAnchor", root.transform).transform;
-            HealthBar(anchor, steps, "health", health);
+            HealthBar(anchor, defense, "health", health);
             Add<BuildingUpgrades>(root, ("configuration", levels), ("health", health), ("bodyCollider", body), ("healthBarAnchor", anchor));
             Add<Barracks>(root, ("recruitments", recruitments), ("spawnPoint", spawn), ("rallyPoint", rally));
             return root;
         }
 
-        public static GameObject Tower(BuildingLevelConfiguration levels, CampfireDefenseSettings steps, ArrowProjectile arrow, SoldierConfiguration archer)
+        public static GameObject Tower(BuildingLevelConfiguration levels, CampfireDefenseSettings defense, ArrowProjectile arrow, SoldierConfiguration archer)
         {
             GameObject root = Prefab("Tower");
             var health = root.AddComponent<Health>();
@@ -166,7 +166,7 @@ namespace TheLastFort.Player.Scenes
             SkeletonAnimation rig = Rig(archerRoot, out Transform hand);
             Transform arrowSpawn = Go("ArrowSpawn", hand).transform;
             Transform anchor = Go("HealthBarAnchor", root.transform).transform;
-            HealthBar(anchor, steps, "health", health);
+            HealthBar(anchor, defense, "health", health);
             var shooter = Add<WatchtowerShooter>(root, ("archerMount", mount), ("arrowPrefab", arrow), ("archerRoot", archerRoot),
                 ("archerAnimation", rig), ("archerArrowSpawn", arrowSpawn), ("archerConfiguration", archer));
             Add<BuildingUpgrades>(root, ("configuration", levels), ("health", health), ("shooter", shooter),
@@ -180,7 +180,7 @@ namespace TheLastFort.Player.Scenes
         }
 
         /// <summary>A soldier: health, the unit, its body, a selection ring, the rig, a bar and its sounds.</summary>
-        public static SoldierUnit Soldier(string name, SoldierConfiguration configuration, CampfireDefenseSettings steps, ArrowProjectile arrow)
+        public static SoldierUnit Soldier(string name, SoldierConfiguration configuration, CampfireDefenseSettings defense, ArrowProjectile arrow)
         {
             GameObject root = Prefab(name);
             var health = root.AddComponent<Health>();
@@ -188,7 +188,7 @@ namespace TheLastFort.Player.Scenes
             body.center = new Vector3(0f, 0.9f, 0f);
             GameObject ring = Mesh("SelectionRing", root.transform, Material("SelectionRing", new Color(1f, 0.85f, 0.3f))).gameObject;
             SkeletonAnimation rig = Rig(root.transform, out Transform hand);
-            HealthBar(root.transform, steps, "health", health, 5).transform.localPosition = new Vector3(0f, 2.2f, 0f);
+            HealthBar(root.transform, defense, "health", health, 5).transform.localPosition = new Vector3(0f, 2.2f, 0f);
             Add<ActorAudio>(root, ("health", health));
             var unit = Add<SoldierUnit>(root, ("health", health), ("skeletonAnimation", rig), ("selectionRing", ring), ("configuration", configuration));
             if (configuration.ranged)
@@ -197,24 +197,24 @@ namespace TheLastFort.Player.Scenes
         }
 
         /// <summary>A squad: no soldiers inside (the barracks adds them) and its bar on a child.</summary>
-        public static SoldierSquad Squad(string name, string displayName, string typeId, SoldierUnit recovery, CampfireDefenseSettings steps)
+        public static SoldierSquad Squad(string name, string displayName, string typeId, SoldierUnit recovery, CampfireDefenseSettings defense)
         {
             GameObject root = Prefab(name);
             var squad = Add<SoldierSquad>(root, ("displayName", displayName), ("unitTypeId", typeId),
                 ("portrait", Sprite(name + "Portrait")), ("recoveryPrefab", recovery));
-            HealthBar(root.transform, steps, "squad", squad).name = "SquadBar";
+            HealthBar(root.transform, defense, "squad", squad).name = "SquadBar";
             return squad;
         }
 
         /// <summary>A skeleton of one kind: health, the attacker with its archetype, its body, the rig, a bar and its sounds.</summary>
-        public static SkeletonAttacker Enemy(EnemyArchetype archetype, CampfireDefenseSettings steps)
+        public static SkeletonAttacker Enemy(EnemyArchetype archetype, CampfireDefenseSettings defense)
         {
             GameObject root = Prefab("Enemy_" + archetype.kind);
             var health = root.AddComponent<Health>();
             var body = root.AddComponent<CapsuleCollider>();
             body.center = new Vector3(0f, 0.9f, 0f);
             SkeletonAnimation rig = Rig(root.transform, out _);
-            HealthBar(root.transform, steps, "health", health, 5).transform.localPosition = new Vector3(0f, 2.2f, 0f);
+            HealthBar(root.transform, defense, "health", health, 5).transform.localPosition = new Vector3(0f, 2.2f, 0f);
             Add<ActorAudio>(root, ("health", health));
             return Add<SkeletonAttacker>(root, ("health", health), ("skeletonAnimation", rig), ("archetype", archetype));
         }

@@ -130,8 +130,7 @@ namespace TheLastFort.Player.Scenes
             GameSettings settings = Common.Settings();
             Common.MusicPlayer();
             GameSettingsPanel settingsPanel = Common.SettingsPanel(canvas, settings);
-            GameObject savesGo = Go("Saves", canvas);
-            var saves = Add<RunSaveController>(savesGo, ("dayNightHud", hud), ("wallet", wallet), ("commander", commander));
+            var saves = Add<RunSaveController>(Go("Saves", canvas), ("dayNightHud", hud), ("wallet", wallet), ("commander", commander));
             GamePauseMenu pause = PauseMenu(canvas, settings, saves, panel, settingsPanel);
             SpeedControl(canvas, panel);
 
@@ -196,7 +195,7 @@ namespace TheLastFort.Player.Scenes
             GameObject go = Go("SpeedControl", canvas);
             Transform controls = Ui("SpeedControls", go.transform);
             var buttons = new Button[3];
-            for (int i = 0; i < 3; i++)
+            for (int i = 0; i < buttons.Length; i++)
             {
                 buttons[i] = Button("Speed" + (i + 1) + "Button", controls, "");
                 Set(Ui("Icon", buttons[i].transform).gameObject.AddComponent<GameSpeedIcon>(), ("arrows", i + 1));

@@ -10,15 +10,6 @@ namespace TheLastFort.Tests
     {
         private const string Checkpoint = Session.Checkpoint;
 
-        private static RunSnapshot Read(Session session, string name = Checkpoint) =>
-            JsonUtility.FromJson<RunSnapshot>(File.ReadAllText(session.SavePath(name)));
-
-        private static Session Continue(Session session)
-        {
-            session.Host.Quit();
-            return new Session(session.DataFolder).Start().Run("wait 0.3", "click ContinueButton", "wait 0.5");
-        }
-
         [Fact]
         public void TheCampIsSavedBeforeTheNightAndContinueRestoresThatDay()
         {
@@ -29,7 +20,7 @@ namespace TheLastFort.Tests
             Session.Find<Campfire>().Health.TakeDamage(20f);
             session.Run("click StartNightButton");
             Assert.Equal(before, File.ReadAllText(session.SavePath(Checkpoint + ".bak")));
-            var saved = Read(session);
+            var saved = session.ReadSave();
             Assert.Equal(1, saved.cycle.day);
             Assert.Equal(400, saved.ash);
             Assert.Equal(1, saved.campfireUpgrades);
@@ -61,13 +52,13 @@ namespace TheLastFort.Tests
             var session = Session.Camp(d => d.ash = 500).Run("click StartNightButton");
             var folder = session.DataFolder;
             File.WriteAllText(session.SavePath(Checkpoint), "{ this is not a save");
-            var next = Continue(session);
+            var next = session.Continue();
             Assert.Contains("text BalanceText: Пепел: 500", next.Screen);
 
             const string broken = "{\"version\":2,\"scenePath\":\"Assets/Scenes/SampleScene.unity\",\"ash\":";
             File.WriteAllText(next.SavePath(Checkpoint + ".bak"), broken);
             File.WriteAllText(next.SavePath(Checkpoint), broken);
-            next = Continue(next);
+            next = next.Continue();
             Assert.True(RunSaveController.Active.WriteBlocked);
             Assert.Contains("text StatusText: Не удалось прочитать сохранение. Оно не перезаписано; можно повторить загрузку или явно сбросить прогресс.", next.Screen);
             Assert.Contains("button StartNightButton [Начать ночь] (недоступна)", next.Screen);
@@ -131,11 +122,11 @@ namespace TheLastFort.Tests
             Assert.Contains("button ResumeButton [Продолжить]", session.Screen);
             session.Run("click ResetButton", "click PauseConfirmButton", "wait 1");
             Assert.Contains("text ChapterText: Глава 1. Огонь на перевале", session.Screen);
-            Assert.False(Read(session).tutorial.completed);
+            Assert.False(session.ReadSave().tutorial.completed);
 
             session.Run("click SkipButton", "click PauseButton", "click QuitButton", "wait 0.5");
             Assert.Contains("button ContinueButton [Продолжить]", session.Screen);
-            Assert.True(Read(session).story.beginningSeen);
+            Assert.True(session.ReadSave().story.beginningSeen);
         }
 
         [Fact]
@@ -169,12 +160,12 @@ namespace TheLastFort.Tests
             Directory.CreateDirectory(session.SavePath(Checkpoint + ".tmp"));
             session.Run("click StartNightButton");
             Assert.Equal(DayNightCycle.GamePhase.Day, DayNightCycle.Active.Phase);
-            Assert.Equal(300, Read(session).ash);
+            Assert.Equal(300, session.ReadSave().ash);
             Directory.Delete(session.SavePath(Checkpoint + ".tmp"));
 
             session.Run("focus off");
             Assert.True(GamePauseMenu.Active.IsOpen);
-            Assert.Equal(150, Read(session).ash);
+            Assert.Equal(150, session.ReadSave().ash);
 
             session.Run("focus on", "click ResumeButton");
             Directory.CreateDirectory(session.SavePath(Checkpoint + ".tmp"));
@@ -204,7 +195,7 @@ namespace TheLastFort.Tests
             session.Run("click NewCampButton", "click PauseConfirmButton", "wait 1");
             Assert.Contains("text ChapterText: Глава 1. Огонь на перевале", session.Screen);
             Assert.Equal(DayNightCycle.GamePhase.Day, DayNightCycle.Active.Phase);
-            Assert.False(Read(session).tutorial.completed);
+            Assert.False(session.ReadSave().tutorial.completed);
             session.Run("click SkipButton", "wait 0.2");
             Assert.Contains("text SpeedText: ×1", session.Screen);
         }
@@ -213,17 +204,17 @@ namespace TheLastFort.Tests
         public void SavesOfAnotherSceneTamperedFilesAndVersionOneFilesAreJudgedOnLoad()
         {
             var session = Session.Camp(d => d.ash = 400);
-            var saved = Read(session);
+            var saved = session.ReadSave();
             saved.scenePath = "Assets/Scenes/Other.unity";
             File.WriteAllText(session.SavePath(Checkpoint), JsonUtility.ToJson(saved));
             File.Delete(session.SavePath(Checkpoint + ".bak"));
-            var next = Continue(session);
+            var next = session.Continue();
             Assert.True(RunSaveController.Active.WriteBlocked);
 
             saved.scenePath = "Assets/Scenes/SampleScene.unity";
             saved.ash = -5;
             File.WriteAllText(next.SavePath(Checkpoint), JsonUtility.ToJson(saved));
-            next = Continue(next);
+            next = next.Continue();
             Assert.True(RunSaveController.Active.WriteBlocked);
 
             saved.ash = 400;
@@ -232,7 +223,7 @@ namespace TheLastFort.Tests
             saved.campfireRadius = 0f; // a version 1 file holds no radius
             saved.buildings.Clear();
             File.WriteAllText(next.SavePath(Checkpoint), JsonUtility.ToJson(saved));
-            next = Continue(next);
+            next = next.Continue();
             Assert.False(RunSaveController.Active.WriteBlocked);
             Assert.Equal(7f, Session.Find<Campfire>().LightRadius);
             Assert.Contains("text BalanceText: Пепел: 400", next.Screen);

@@ -46,14 +46,24 @@ namespace TheLastFort.Tests
         {
             var first = new Session().NewCamp();
             first.Host.Quit();
-            var data = JsonUtility.FromJson<RunSnapshot>(File.ReadAllText(first.SavePath(Checkpoint)));
+            var data = first.ReadSave();
             data.story.beginningSeen = true;
             data.tutorial.completed = data.tutorial.day2Completed = true;
             data.ash = 0;
             change?.Invoke(data);
             File.WriteAllText(first.SavePath(Checkpoint), JsonUtility.ToJson(data));
-            return new Session(first.DataFolder).Start().Run("wait 0.3", "click ContinueButton", "wait 0.5");
+            return first.Continue();
         }
+
+        /// <summary>Quits, then starts again in the same data folder and continues the saved camp from the menu.</summary>
+        public Session Continue()
+        {
+            Host.Quit();
+            return new Session(DataFolder).Start().Run("wait 0.3", "click ContinueButton", "wait 0.5");
+        }
+
+        /// <summary>The checkpoint as the game last wrote it.</summary>
+        public RunSnapshot ReadSave() => JsonUtility.FromJson<RunSnapshot>(File.ReadAllText(SavePath(Checkpoint)));
 
         /// <summary>The one live component of a type in the loaded scenes.</summary>
         public static T Find<T>() where T : UnityEngine.Object => UnityEngine.Object.FindObjectsByType<T>(FindObjectsSortMode.None).Single();

@@ -1,4 +1,3 @@
-using System.IO;
 using System.Linq;
 using UnityEngine;
 using Xunit;
@@ -8,9 +7,6 @@ namespace TheLastFort.Tests
     /// <summary>The story, the tutorial of the first two days, and the victory.</summary>
     public sealed class StoryTests
     {
-        private static RunSnapshot Read(Session session) =>
-            JsonUtility.FromJson<RunSnapshot>(File.ReadAllText(session.SavePath(Session.Checkpoint)));
-
         private static string Task(Session session, int number) => session.Line("text Task" + number + ":");
 
         private static RectTransform Arrow => Session.Find<TutorialGuideArrow>().rectTransform;
@@ -30,8 +26,7 @@ namespace TheLastFort.Tests
             Assert.DoesNotContain(session.Screen, l => l.StartsWith("text ChapterText"));
             Assert.Equal(1f, Time.timeScale);
 
-            session.Host.Quit();
-            var next = new Session(session.DataFolder).Start().Run("wait 0.3", "click ContinueButton", "wait 1");
+            var next = session.Continue().Run("wait 0.5");
             Assert.DoesNotContain(next.Screen, l => l.StartsWith("text ChapterText"));
             Assert.Equal(1f, Time.timeScale);
         }
@@ -58,11 +53,11 @@ namespace TheLastFort.Tests
             });
             Assert.Contains("text TutorialHint: Двигайте камеру клавишами W, A, S, D или стрелками.", session.Screen);
             Assert.Contains("text BalanceText: Пепел: 400", session.Screen);
-            Assert.Equal(400, Read(session).ash);
+            Assert.Equal(400, session.ReadSave().ash);
 
             session.Run("key W 1");
             Assert.Equal("text Task1: [x] Осмотрите лагерь", Task(session, 1));
-            Assert.True(Read(session).tutorial.cameraMoved, "progress is saved");
+            Assert.True(session.ReadSave().tutorial.cameraMoved, "progress is saved");
             session.Run("drag right 640 360 760 360");
             Assert.Equal("text Task2: [x] Поверните камеру", Task(session, 2));
             Assert.True(Arrow.gameObject.activeSelf);
@@ -82,7 +77,7 @@ namespace TheLastFort.Tests
             session.Run("click StartNightButton");
             Assert.Equal(DayNightCycle.GamePhase.Night, DayNightCycle.Active.Phase);
             Assert.DoesNotContain(session.Screen, l => l.StartsWith("text Task"));
-            Assert.True(Read(session).tutorial.completed);
+            Assert.True(session.ReadSave().tutorial.completed);
         }
 
         [Fact]
@@ -127,7 +122,7 @@ namespace TheLastFort.Tests
             session.Run("tap Slot_Barracks", "click RecruitType2Button", "click UpgradeButton", "key Escape", "wait 0.2");
             Assert.DoesNotContain(session.Screen, l => l.StartsWith("text Task"));
             Assert.Contains("button StartNightButton [Начать ночь]", session.Screen);
-            Assert.True(Read(session).tutorial.day2Completed);
+            Assert.True(session.ReadSave().tutorial.day2Completed);
         }
 
         [Fact]

@@ -9,16 +9,6 @@ namespace TheLastFort.Tests
     {
         private static DayNightCycle Cycle => DayNightCycle.Active;
 
-        /// <summary>Runs the night on, striking down each skeleton as it comes when told to.</summary>
-        private static void UntilDawn(Session session, bool strike)
-        {
-            for (int i = 0; i < 120 && Cycle.Phase == DayNightCycle.GamePhase.Night; i++)
-            {
-                session.Run("wait 1");
-                if (strike) foreach (var enemy in SkeletonAttacker.ActiveEnemies.ToList()) enemy.TakeDamage(10000f);
-            }
-        }
-
         private static Session Fortified(int day) =>
             Session.Camp(d => { d.ash = 2000; d.cycle.day = day; d.story.middleSeen = true; })
                 .Run("tap Slot_Barracks", "click UpgradeButton", "key Escape", "tap Campfire", "click UpgradeButton", "key Escape",
@@ -34,7 +24,7 @@ namespace TheLastFort.Tests
             Assert.False(Cycle.CanStartNight(out string reason));
             Assert.Equal("Сейчас нельзя начать ночь.", reason);
 
-            UntilDawn(session, true);
+            session.UntilDawn();
             Assert.Contains("text StatusText: Дождитесь рассвета.", session.Screen);
             Assert.Contains("button StartNightButton [Начать ночь] (недоступна)", session.Screen);
             session.Run("wait 5");
@@ -133,7 +123,7 @@ namespace TheLastFort.Tests
             var tower = Session.Find<DestructibleBuilding>().GetComponent<Health>();
             fire.Health.TakeDamage(40f);
             tower.TakeDamage(100f);
-            UntilDawn(session, true);
+            session.UntilDawn();
             Assert.Equal(2, Cycle.DayNumber);
             Assert.Contains("text PhaseText: День 2 · Подготовка", session.Screen);
             Assert.Equal(fire.Health.MaxHealth, fire.Health.CurrentHealth);

@@ -62,6 +62,18 @@ namespace TheLastFort.Tests
             return new Session(DataFolder).Start().Run("wait 0.3", "click ContinueButton", "wait 0.5");
         }
 
+        /// <summary>Runs the night on, striking down each skeleton as it comes.</summary>
+        public Session UntilDawn()
+        {
+            for (int i = 0; i < 120 && DayNightCycle.Active.Phase == DayNightCycle.GamePhase.Night; i++)
+            {
+                Run("wait 1");
+                foreach (var enemy in SkeletonAttacker.ActiveEnemies.ToList()) enemy.TakeDamage(10000f);
+            }
+
+            return this;
+        }
+
         /// <summary>The checkpoint as the game last wrote it.</summary>
         public RunSnapshot ReadSave() => JsonUtility.FromJson<RunSnapshot>(File.ReadAllText(SavePath(Checkpoint)));
 

@@ -128,13 +128,7 @@ namespace TheLastFort.Tests
         [Fact]
         public void DawnAfterTheVictoryNightTellsTheEndingAndTheFinishedCampStays()
         {
-            var session = Session.Camp(d => { d.cycle.day = 5; d.story.middleSeen = true; }).Run("click StartNightButton");
-            for (int i = 0; i < 120 && DayNightCycle.Active.Phase == DayNightCycle.GamePhase.Night; i++)
-            {
-                session.Run("wait 1");
-                foreach (var enemy in SkeletonAttacker.ActiveEnemies.ToList()) enemy.TakeDamage(10000f);
-            }
-
+            var session = Session.Camp(d => { d.cycle.day = 5; d.story.middleSeen = true; }).Run("click StartNightButton").UntilDawn();
             session.Run("wait 5");
             Assert.Equal(DayNightCycle.GamePhase.Victory, DayNightCycle.Active.Phase);
             Assert.Contains("text ChapterText: Глава 3. Рассвет", session.Screen);
